@@ -1,0 +1,10 @@
+namespace Common
+{
+    public enum BloodPressureType
+    {
+        None,
+        Systolic,
+        Diastolic,
+        Link
+    }
+}

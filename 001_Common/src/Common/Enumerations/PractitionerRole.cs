@@ -1,0 +1,9 @@
+namespace Common
+{
+    public enum PractitionerRole
+    {
+        None,
+        Doctor,
+        Nurse
+    }
+}

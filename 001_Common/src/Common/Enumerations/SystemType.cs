@@ -1,0 +1,11 @@
+namespace Common
+{
+    public enum SystemType
+    {
+        Emis,
+        Vision,
+        VisionRestApi,
+        Tpp,
+        Other
+    }
+}

@@ -1,0 +1,4 @@
+namespace ClinicalSystemWrapper
+{
+	public delegate string AdapterRequestHandler(AdapterRequest request);
+}
