@@ -40,7 +40,7 @@ namespace Common
             {
                 return WindowsIdentity.GetCurrent().Name;
             }
-            catch (System.Security.SecurityException)
+            catch (Exception e) when (e is System.Security.SecurityException || e is PlatformNotSupportedException)
             {
                 return "anonymous";
             }

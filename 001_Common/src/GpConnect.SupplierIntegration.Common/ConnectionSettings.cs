@@ -24,7 +24,7 @@ namespace Common
         public NameValueCollection GetSettingsList(SystemType systemType, bool all = false)
         {
             var result = new NameValueCollection();
-            if (systemType == SystemType.EmisWeb)
+            if (systemType == SystemType.Emis)
             {
                 AddToList(result, EmisWebHost, emisWebHost, all);
                 AddToList(result, EmisProductId, productId, all);
@@ -74,7 +74,7 @@ namespace Common
                 useCodingScheme = GetItem(OverrideableConnectionSettings.PreferredCoding),
                 nonce = GetItem(OverrideableConnectionSettings.Nonce),
             };
-            if (_systemType == SystemType.EmisWeb)
+            if (_systemType == SystemType.Emis)
             {
                 values.emisWebHost = GetItem(OverrideableConnectionSettings.EmisWebHost);
                 values.productId = GetItem(OverrideableConnectionSettings.EmisProductId);
