@@ -161,7 +161,7 @@ namespace Melnevex
             }
 
             var entries = bundle.Entries.Cast<ResourceEntry>().ToList();
-            Encounter encounter = entries.CheckEntriesAndGetEncounter(requireDate:true);
+            Encounter encounter = entries.CheckEntriesAndGetEncounter();
             precisData.EncounterDate = encounter.Period.ToDateOrDateTimeString("dd/MM/yyyy");
             if (string.IsNullOrEmpty(precisData.EncounterDate))
             {

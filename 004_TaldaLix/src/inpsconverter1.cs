@@ -613,7 +613,7 @@ namespace TaldaLix.Melnevex
             fhirAppointment.Start = FhirInstant(appointment.AppointmentTime);
             fhirAppointment.End = FhirInstant(appointment.EndTime());
             fhirAppointment.Slot = new List<ResourceReference>() {
-                FhirUtils.CreateNameValueResourceReference(FhirResourceReference.Appointment, id)
+                FhirUtils.CreateNameValueResourceReference(FhirResourceReference.Slot, id)
             };
             fhirAppointment.Comment = appointment.Text;
             fhirAppointment.Participant = CreateParticipantList(appointment.Patient);

@@ -271,7 +271,7 @@ namespace Melnevex
 
         public static ResourceReference CreateNameValueResourceReference(FhirResourceReference name, string value, string display = null)
         {
-            return name == FhirResourceReference.Unspecified ? null : CreateNameValueResourceReference(name.ToString("G"), value, display);
+            return name == FhirResourceReference.None ? null : CreateNameValueResourceReference(name.ToString("G"), value, display);
         }
 
         private static ResourceReference CreateNameValueResourceReference(string name, string value, string display = null)
@@ -420,7 +420,7 @@ namespace Melnevex
             return period == null ? string.Empty : DateUtils.FhirEndOrStartToFormattedDateOrDateTime(period.Start, period.End, format);
         }
 
-        public static ResourceEntry CreateResourceEntry(Hl7.Fhir.Model.Resource resource, string entryId = null)
+        public static ResourceEntry CreateResourceEntry(this Hl7.Fhir.Model.Resource resource, string entryId = null)
         {
             var entry = ResourceEntry.Create(resource);
             entry.Id = new Uri(entryId ?? resource.Id, UriKind.Relative);
@@ -703,7 +703,7 @@ namespace Melnevex
 
         public static bool IsRepeatMaster(this IExtendable resource)
         {
-            return GetStringExtension(resource, "http://fhir.mireto.com/prescriptionType") == Utils.PrescriptionType.Master.ToString();
+            return GetStringExtension(resource, "http://fhir.mireto.com/prescriptionType") == Utils.PrescriptionType.RepeatMaster.ToString();
         }
 
         public static bool HasCode(this IEnumerable<CodeableConcept> codes, string scheme, string code)
@@ -790,7 +790,7 @@ namespace Melnevex
 
         private static CodeableConcept PractitionerRoleAsCodeableConcept(PractitionerRole role)
         {
-            if (role == PractitionerRole.NotSpecified)
+            if (role == PractitionerRole.None)
             {
                 return null;
             }

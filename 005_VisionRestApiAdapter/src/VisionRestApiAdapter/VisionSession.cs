@@ -42,7 +42,7 @@ namespace VisionRestApiAdapter
             user.SetRole(role, Picklist.Get(Picklist.LookupType.Role, role));
             if (Picklist.KeyExists(Picklist.LookupType.DoctorRole, role)) user.Role = PractitionerRole.Doctor;
             else if (Picklist.KeyExists(Picklist.LookupType.NurseRole, role)) user.Role = PractitionerRole.Nurse;
-            else user.Role = PractitionerRole.Other;
+            else user.Role = PractitionerRole.None;
         }
     }
 }

@@ -13,7 +13,7 @@ namespace Melnevex
 
         public static bool IsBloodPressure(ResourceEntry resourceEntry)
         {
-            return GetBloodPressureTypeFromResourceEntry(resourceEntry) != BloodPressureType.Unknown;
+            return GetBloodPressureTypeFromResourceEntry(resourceEntry) != BloodPressureType.None;
         }
 
         protected static BloodPressureType GetBloodPressureTypeFromResourceEntry(ResourceEntry resourceEntry)
@@ -21,13 +21,13 @@ namespace Melnevex
             var codedObs = AsCodedObservation(resourceEntry);
             if (codedObs == null)
             {
-                return BloodPressureType.Unknown;
+                return BloodPressureType.None;
             }
 
             BloodPressureType bpType = codedObs.Name.Coding.Select(GetBloodPressureTypeFromCode).FirstOrDefault();
-            if (bpType == BloodPressureType.CategoricalDiastolic && codedObs.Related == null)
+            if (bpType == BloodPressureType.Link && codedObs.Related == null)
             {
-                bpType = BloodPressureType.Unknown;
+                bpType = BloodPressureType.None;
             }
 
             return bpType;
@@ -54,9 +54,9 @@ namespace Melnevex
             if (coding.StartsWithCode("READ2", "246") ||
                 coding.StartsWithCode("CTV3", "246") ||
                 coding.MatchesCode("SNOMED", "163020007"))
-                return BloodPressureType.CategoricalDiastolic;
+                return BloodPressureType.Link;
 
-            return BloodPressureType.Unknown;
+            return BloodPressureType.None;
         }
 
         protected static string ObservationDate(ResourceEntry resourceEntry)

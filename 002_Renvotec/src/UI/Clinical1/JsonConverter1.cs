@@ -47,9 +47,9 @@ namespace Melnevex
             var uri = new Uri("http://vendor.example/fhir-extensions/activeSession");
             var resources = new List<Extension>
             {
-                ResourceExtension(uri, "#activeUser", FhirResourceReference.User, session.CurrentUserId),
+                ResourceExtension(uri, "#activeUser", FhirResourceReference.Practitioner, session.CurrentUserId),
                 ResourceExtension(uri, "#activePatient", FhirResourceReference.Patient, session.CurrentPatientId),
-                ResourceExtension(uri, "#Organization", FhirResourceReference.Organisation, session.OrganisationId),
+                ResourceExtension(uri, "#Organization", FhirResourceReference.Organization, session.OrganisationId),
             };
             resources.RemoveAll(item => item == null);
             return resources;

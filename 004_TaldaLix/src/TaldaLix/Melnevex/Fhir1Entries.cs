@@ -353,11 +353,11 @@ namespace TaldaLix.Melnevex
             }
             else if (medication is IPresciptionIssue)
             {
-                type = Utils.PrescriptionType.Issue;
+                type = Utils.PrescriptionType.RepeatIssue;
             }
             else if (medication is IRepeatPrescription)
             {
-                type = Utils.PrescriptionType.Repeat;
+                type = Utils.PrescriptionType.RepeatMaster;
             }
 
             if (!type.HasValue)

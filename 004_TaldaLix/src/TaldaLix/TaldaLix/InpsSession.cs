@@ -56,7 +56,7 @@ namespace TaldaLix
                 Title = user.Title,
                 Forenames = user.Forenames,
                 Surname = user.Surname,
-                Role = (user.IsClinician && user.IsPrescriber) ? PractitionerRole.Gp : PractitionerRole.Other
+                Role = (user.IsClinician && user.IsPrescriber) ? PractitionerRole.Doctor : PractitionerRole.None
             };
         }
 

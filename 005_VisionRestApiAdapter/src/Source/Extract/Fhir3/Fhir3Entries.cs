@@ -292,7 +292,7 @@ namespace VisionRestApiAdapter.Fhir3
         {
             var prescription = Presciption(therapy);
             prescription.Status = PrescriptionStatus(therapy);
-            prescription.Intent = therapy.prescriptionType == PrescriptionType.Prescribe
+            prescription.Intent = therapy.prescriptionType == PrescriptionType.RepeatIssue
                 ? MedicationRequest.MedicationRequestIntent.Instanceorder : MedicationRequest.MedicationRequestIntent.Order;
             prescription.DispenseRequest = DispenseInformation(therapy);
             prescription.AddPrescriptionTypeExtension();

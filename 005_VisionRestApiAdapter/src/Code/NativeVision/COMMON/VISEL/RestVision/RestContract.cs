@@ -798,11 +798,11 @@ public class CareRecordTherapy : CareRecordBaseTherapy
     public string batch { get; set; }
     public int? issue_no { get; set; }
     public int? repeat_id { get; set; }
-    public Utils.PrescriptionType prescriptionType => repeat_id.IsNonZero() ? Utils.PrescriptionType.Repeat : Utils.PrescriptionType.Acute;
+    public Utils.PrescriptionType prescriptionType => repeat_id.IsNonZero() ? Utils.PrescriptionType.RepeatIssue : Utils.PrescriptionType.Acute;
 
     public bool IsCompleted()
     {
-        if (prescriptionType == Utils.PrescriptionType.Repeat)
+        if (prescriptionType == Utils.PrescriptionType.RepeatIssue)
         {
             return true;
         }

@@ -18,7 +18,7 @@ namespace VisionRestApiAdapter.Melnevex
 
         protected override void Init(CareRecordPatient patient)
         {
-            _patientReference = FhirUtils.CreateNameValueResourceReference(FhirResourceReference.IsPatient, patient?.id);
+            _patientReference = FhirUtils.CreateNameValueResourceReference(FhirResourceReference.Patient, patient?.id);
         }
 
         public void AddToList(IList<BundleEntry> list)
@@ -129,7 +129,7 @@ namespace VisionRestApiAdapter.Melnevex
                 Subject = _patientReference,
                 Notes = entry.notes,
                 Category = CreateCodeableConcept(entry.category?.FirstDisplayValue),
-                Encounter = CreateNameValueResourceReference(IsConsultation, entry.ConsultIdAsString),
+                Encounter = CreateNameValueResourceReference(FhirResourceReference.Encounter, entry.ConsultIdAsString),
             };
             if (entry.IsActive) AddExtension(condition, "http://fhir.mireto.com/activeProblem", new FhirBoolean(true));
             return condition;
@@ -272,7 +272,7 @@ namespace VisionRestApiAdapter.Melnevex
             medicationPrescription.Dispense = DispenseInformation(repeat);
             medicationPrescription.Status = PrescriptionStatus(repeat);
             medicationPrescription.Prescriber = ClinicianAsResourceReference(repeat.PrecribnoAsString, repeat.ClinicianAsString);
-            AddExtension(medicationPrescription, new KeyValuePair<string, string>("http://fhir.mireto.com/prescriptionType", Utils.PrescriptionType.Repeat.ToString()), false);
+            AddExtension(medicationPrescription, new KeyValuePair<string, string>("http://fhir.mireto.com/prescriptionType", Utils.PrescriptionType.RepeatMaster.ToString()), false);
             if (!string.IsNullOrEmpty(repeat.last_issue)) AddExtension(medicationPrescription, new KeyValuePair<string, string>("http://fhir.mireto.com/lastIssueDate", repeat.last_issue), false);
             return medicationPrescription;
         }
@@ -296,7 +296,7 @@ namespace VisionRestApiAdapter.Melnevex
                 Patient = _patientReference,
                 Medication = FhirUtils.MedicationReference(medicationResource),
                 DosageInstruction = DosageInstruction(therapy.dosage),
-                Encounter = CreateNameValueResourceReference(IsConsultation, therapy.ConsultIdAsString),
+                Encounter = CreateNameValueResourceReference(FhirResourceReference.Encounter, therapy.ConsultIdAsString),
             };
             return medicationPrescription;
         }
@@ -384,7 +384,7 @@ namespace VisionRestApiAdapter.Melnevex
         private static ResourceReference ClinicianAsResourceReference(params string[] clinicians)
         {
             var clinician = clinicians.FirstOrDefault(IsPopulatedString);
-            return string.IsNullOrEmpty(clinician) ? null : CreateNameValueResourceReference(IsPractitioner, clinician);
+            return string.IsNullOrEmpty(clinician) ? null : CreateNameValueResourceReference(FhirResourceReference.Practitioner, clinician);
         }
 
         private static Quantity CreateQuantity(decimal? value, VisionCoding units, VisionCoding op)
