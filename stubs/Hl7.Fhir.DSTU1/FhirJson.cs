@@ -27,7 +27,7 @@ namespace Hl7.Fhir.Serialization
         private static readonly Assembly Model = typeof(Resource).Assembly;
 
         private static readonly Dictionary<string, Type> ChoiceTypes = Model.GetTypes()
-            .Where(t => typeof(Element).IsAssignableFrom(t) && !t.IsAbstract)
+            .Where(t => typeof(Element).IsAssignableFrom(t) && !t.IsAbstract && !t.IsNested)
             .ToDictionary(TypeName);
 
         public static string TypeName(Type type) =>
