@@ -134,7 +134,7 @@ namespace TaldaLix.Melnevex
 
         private static BundleEntry PatientToFhirResourceEntry(IPatient patient, Organization thisOrganisation)
         {
-            return PatientResource(patient, thisOrganisation).CreateResourceEntry();
+            return FhirUtils.CreateResourceEntry(PatientResource(patient, thisOrganisation));
         }
 
         private static Patient PatientResource(IPatient patient, Organization thisOrganisation)

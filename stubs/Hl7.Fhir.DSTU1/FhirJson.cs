@@ -133,8 +133,9 @@ namespace Hl7.Fhir.Serialization
         }
 
         private static IEnumerable<PropertyInfo> Properties(Type type) =>
-            type.GetProperties(BindingFlags.Public | BindingFlags.Instance)
-                .Where(p => p.CanRead && p.SetMethod != null && p.SetMethod.IsPublic && p.GetIndexParameters().Length == 0);
+            (type.BaseType == null ? Enumerable.Empty<PropertyInfo>() : Properties(type.BaseType))
+            .Concat(type.GetProperties(BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly)
+                .Where(p => p.CanRead && p.SetMethod != null && p.SetMethod.IsPublic && p.GetIndexParameters().Length == 0));
 
         private static bool IsChoice(Type type) => type.IsAbstract && typeof(Element).IsAssignableFrom(type);
 

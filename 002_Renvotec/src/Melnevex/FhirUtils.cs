@@ -420,7 +420,7 @@ namespace Melnevex
             return period == null ? string.Empty : DateUtils.FhirEndOrStartToFormattedDateOrDateTime(period.Start, period.End, format);
         }
 
-        public static ResourceEntry CreateResourceEntry(this Hl7.Fhir.Model.Resource resource, string entryId = null)
+        public static ResourceEntry CreateResourceEntry(Hl7.Fhir.Model.Resource resource, string entryId = null)
         {
             var entry = ResourceEntry.Create(resource);
             entry.Id = new Uri(entryId ?? resource.Id, UriKind.Relative);

@@ -111,7 +111,7 @@ namespace VisionRestApiAdapter.Melnevex
         bool AddPrescription(Resource resource, List<ResourceEntry> entries)
         {
             if (!(resource is MedicationPrescription prescription)) return false;
-            var medication = prescription.MatchedMedication(entries);
+            var medication = FhirUtils.MatchedMedication(prescription, entries);
             var coding = ToVisionCoding(medication?.Code);
             if (coding == null)
                 Add(CareRecordFreeText.Create(prescription.DateWritten, PrescriptionNotes(prescription, medication)));
@@ -140,7 +140,7 @@ namespace VisionRestApiAdapter.Melnevex
         void AddDocument(Resource resource, List<ResourceEntry> entries)
         {
             if (!(resource is DocumentReference document)) return;
-            var binary = document.MatchingBinary(entries);
+            var binary = FhirUtils.MatchingBinary(document, entries);
             if (binary?.Content == null) throw new ArgumentException($"Matching Binary not found for dcoument {document.Id}");
             Add(FromDocument(document, binary));
         }

@@ -135,7 +135,7 @@ namespace VisionRestApiAdapter
         {
             if (string.IsNullOrEmpty(userId)) return;
             if (_session.IsKnownUser(userId)) return;
-            var searchBody = StaffSearchBody.Create(userId);
+            var searchBody = StaffSearchBody.Create(new[] { userId });
             var staff = _vision.SearchStaff(searchBody);
             if (staff == null) return;
             foreach (var info in staff)
@@ -237,7 +237,7 @@ namespace VisionRestApiAdapter
         public string GetAttachment(string binaryId, NameValueCollection headers)
         {
             _connectionSettings.CheckHeaders(headers);
-            return GetPatientRecord(binaryId);
+            return GetAttachment(binaryId);
         }
 
         public void AddToPatientRecord(string patientId, string data, string operation, NameValueCollection headers)

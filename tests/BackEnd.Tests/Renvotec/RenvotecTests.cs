@@ -92,7 +92,7 @@ namespace BackEnd.Tests.Renvotec
         private static Bundle Consultation(params Resource[] resources)
         {
             var bundle = new Bundle("Consultation", DateTimeOffset.Now);
-            foreach (var resource in resources) bundle.Entries.Add(resource.CreateResourceEntry());
+            foreach (var resource in resources) bundle.Entries.Add(FhirUtils.CreateResourceEntry(resource));
             return bundle;
         }
 
@@ -171,15 +171,15 @@ namespace BackEnd.Tests.Renvotec
         {
             var observation = new Observation { Id = id, Name = FhirUtils.CreateCodeableConcept("READ2", code, code), Value = new Quantity { Value = value, Units = "mm Hg" } };
             if (group != null) observation.AddExtension(new KeyValuePair<string, string>("http://fhir.mireto.com/observationGroup", group));
-            return observation.CreateResourceEntry();
+            return FhirUtils.CreateResourceEntry(observation);
         }
 
-        private static ResourceEntry Parent(string systolicId, string diastolicId) => new Observation
+        private static ResourceEntry Parent(string systolicId, string diastolicId) => FhirUtils.CreateResourceEntry(new Observation
         {
             Id = "p",
             Name = FhirUtils.CreateCodeableConcept("READ2", "246..", "BP"),
             Related = new[] { systolicId, diastolicId }.Select(id => new Observation.ObservationRelatedComponent { Target = new ResourceReference { Reference = "Observation/" + id } }).ToList()
-        }.CreateResourceEntry();
+        });
 
         [Fact]
         public void ByParentPairsSystolicAndDiastolicThroughTheirParent()

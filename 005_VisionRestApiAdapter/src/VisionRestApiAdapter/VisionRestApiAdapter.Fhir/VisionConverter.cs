@@ -73,8 +73,8 @@ namespace VisionRestApiAdapter.Melnevex
 
             var condition = global::Melnevex.FhirUtils.GetSingleCondition(bundle);
             return condition == null
-                ? bundle.Entries.ToVisionData(patient)
-                : condition.ToVisionData(patient);
+                ? VisionEvents1.ToVisionData(bundle.Entries, patient)
+                : VisionEvents1.ToVisionData(condition, patient);
         }
 
         private static void AddPractitioners(Bundle bundle, ClinicalSystemSession session,
@@ -132,7 +132,7 @@ namespace VisionRestApiAdapter.Melnevex
 
         private static Identifier ConvertIdentifer(VisionIdentifier visionIdentifier)
         {
-            return global::Melnevex.FhirUtils.CreateIdentifier(visionIdentifier.system, visionIdentifier.value);
+            return global::Melnevex.FhirUtils.CreateIdentifier(visionIdentifier.system, visionIdentifier.value, null);
         }
 
         private static List<HumanName> ToFhirName(PatientSearchResult patient)

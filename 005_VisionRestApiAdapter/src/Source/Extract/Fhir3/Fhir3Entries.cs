@@ -1,21 +1,23 @@
+extern alias stu3;
 using Common;
 using Fhir3;
-using Hl7.Fhir.Model;
+using stu3::Hl7.Fhir.Model;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using static Common.Utils;
 using static Fhir3.FhirUtils3;
 using static VisionRestApiAdapter.FhirEntriesBase;
-using Encounter = Hl7.Fhir.Model.Encounter;
-using Immunization = Hl7.Fhir.Model.Immunization;
-using Observation = Hl7.Fhir.Model.Observation;
+using Encounter = stu3::Hl7.Fhir.Model.Encounter;
+using Immunization = stu3::Hl7.Fhir.Model.Immunization;
+using Observation = stu3::Hl7.Fhir.Model.Observation;
 
 namespace VisionRestApiAdapter.Fhir3
 {
     public class Fhir3Entries : FhirEntries<DomainResource>
     {
         private const string TextAnnotation = "Text";
+        private ResourceReference _patientReference;
 
         public Fhir3Entries(CareRecord careRecord) : base(careRecord)
         {
@@ -154,7 +156,7 @@ namespace VisionRestApiAdapter.Fhir3
                 Issued = entry.eventdate.FhirDateToDate(),  // 0..1
                 Performer = ClinicianAsResourceReferenceList(entry.ClinicianAsString),  // : 0..* Who and/or what responsible for making the observation
                 // ed: Comments about the observation or the results
-                Comment = OrDefaultComment(entry.notes),
+                Comment = Utils.OrDefaultComment(entry.notes),
                 // Maps to care connect extension:
                 // https://fhir.hl7.org.uk/STU3/StructureDefinition/Extension-CareConnect-Episodicity-1
                 // So only going for an extension if it's present (probably not, as Vision doesn't store it)
@@ -293,7 +295,7 @@ namespace VisionRestApiAdapter.Fhir3
             var prescription = Presciption(therapy);
             prescription.Status = PrescriptionStatus(therapy);
             prescription.Intent = therapy.prescriptionType == PrescriptionType.RepeatIssue
-                ? MedicationRequest.MedicationRequestIntent.Instanceorder : MedicationRequest.MedicationRequestIntent.Order;
+                ? MedicationRequest.MedicationRequestIntent.InstanceOrder : MedicationRequest.MedicationRequestIntent.Order;
             prescription.DispenseRequest = DispenseInformation(therapy);
             prescription.AddPrescriptionTypeExtension();
 

@@ -1,9 +1,10 @@
+extern alias stu3;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using Common;
 using Fhir3;
-using Hl7.Fhir.Model;
+using stu3::Hl7.Fhir.Model;
 
 namespace VisionRestApiAdapter.Fhir3
 {

@@ -3,7 +3,6 @@ using Melnevex;
 using Hl7.Fhir.Model;
 using System.Collections.Generic;
 using System.Linq;
-using static Common.FhirResourceReference;
 using static Melnevex.BloodPressureLink;
 using static Melnevex.FhirUtils;
 using static Common.DateUtils;
@@ -14,6 +13,8 @@ namespace VisionRestApiAdapter.Melnevex
 {
     public class Fhir1Entries : FhirEntries<BundleEntry>
     {
+        private ResourceReference _patientReference;
+
         public Fhir1Entries(CareRecord careRecord) : base(careRecord) { }
 
         protected override void Init(CareRecordPatient patient)
@@ -131,7 +132,7 @@ namespace VisionRestApiAdapter.Melnevex
                 Category = CreateCodeableConcept(entry.category?.FirstDisplayValue),
                 Encounter = CreateNameValueResourceReference(FhirResourceReference.Encounter, entry.ConsultIdAsString),
             };
-            if (entry.IsActive) AddExtension(condition, "http://fhir.mireto.com/activeProblem", new FhirBoolean(true));
+            if (entry.IsActive) FhirUtils.AddExtension(condition, "http://fhir.mireto.com/activeProblem", new FhirBoolean(true));
             return condition;
         }
 
@@ -142,14 +143,14 @@ namespace VisionRestApiAdapter.Melnevex
                 Id = entry.id,
                 Name = ClinicalCodeableConcept(entry.code),
                 Performer = ClinicianAsResourceReferenceList(entry.ClinicianAsString),
-                Issued = new DateTimeOffset(FhirDateToDate(entry.eventdate)),
+                Issued = new DateTimeOffset(DateUtils.FhirDateToDate(entry.eventdate)),
                 Subject = _patientReference,
                 Comments = entry.notes,
                 Status = Observation.ObservationStatus.Final,
                 Reliability = Observation.ObservationReliability.Unknown
             };
-            AddAssociatedEncounter(observation, entry.ConsultIdAsString);
-            AddExtension(observation, new KeyValuePair<string, string>("http://galrifen.com/vision#episodicity", entry.episode?.FirstDisplayValue), false);
+            FhirUtils.AddAssociatedEncounter(observation, entry.ConsultIdAsString);
+            FhirUtils.AddExtension(observation, new KeyValuePair<string, string>("http://galrifen.com/vision#episodicity", entry.episode?.FirstDisplayValue), false);
             return observation;
         }
 
@@ -157,7 +158,7 @@ namespace VisionRestApiAdapter.Melnevex
         {
             var observation = ObservationResource(entry);
             if (code != null) observation.Name = ClinicalCodeableConcept(code);
-            AppendId(observation, appendToId);
+            FhirUtils.AppendId(observation, appendToId);
             observation.Value = FhirUtils.CreateQuantity(value, units, "=");
             return CreateResourceEntry(observation);
         }
@@ -183,7 +184,7 @@ namespace VisionRestApiAdapter.Melnevex
         private Resource EntryResource(CareRecordMedicationReview medicationReview)
         {
             var observation = ObservationResource(medicationReview);
-            AddExtension(observation, new KeyValuePair<string, string>("http://fhir.mireto.com/review", medicationReview.next_revie), false);
+            FhirUtils.AddExtension(observation, new KeyValuePair<string, string>("http://fhir.mireto.com/review", medicationReview.next_revie), false);
             return observation;
         }
 
@@ -198,7 +199,7 @@ namespace VisionRestApiAdapter.Melnevex
         {
             var allergyIntolerance = EntryResource(allergy);
             allergyIntolerance.Substance = SimpleResourceReference(allergy.drug_code?.Description, "Unknown");
-            AddExtension(allergyIntolerance, "http://fhir.mireto.com/drugList", VisionCodeableConcept(allergy.drug_code));
+            FhirUtils.AddExtension(allergyIntolerance, "http://fhir.mireto.com/drugList", VisionCodeableConcept(allergy.drug_code));
             return allergyIntolerance;
         }
 
@@ -212,12 +213,12 @@ namespace VisionRestApiAdapter.Melnevex
                 Recorder = ClinicianAsResourceReference(allergy.ClinicianAsString),
                 Subject = _patientReference,
                 SensitivityType_ = AllergyIntoleranceSensitivityType(allergy.reaction_type),
-                Reaction = SimpleResourceReferenceList(allergy.reaction.text),
+                Reaction = SimpleResourceReferenceList(allergy.reaction?.text),
                 Criticality_ = AllergyIntoleranceCriticality(allergy.severity),
             };
-            AddExtension(allergyIntolerance, "http://fhir.mireto.com/codeList", ClinicalCodeableConcept(allergy.code));
-            AddExtension(allergyIntolerance, new KeyValuePair<string, string>("http://fhir.mireto.com/notes", allergy.notes), false);
-            AddAssociatedEncounter(allergyIntolerance, allergy.ConsultIdAsString);
+            FhirUtils.AddExtension(allergyIntolerance, "http://fhir.mireto.com/codeList", ClinicalCodeableConcept(allergy.code));
+            FhirUtils.AddExtension(allergyIntolerance, new KeyValuePair<string, string>("http://fhir.mireto.com/notes", allergy.notes), false);
+            FhirUtils.AddAssociatedEncounter(allergyIntolerance, allergy.ConsultIdAsString);
             return allergyIntolerance;
         }
 
@@ -237,8 +238,8 @@ namespace VisionRestApiAdapter.Melnevex
                 Route = VisionCodeableConcept(immunisation.method),
                 Explanation = ReasonAsExplanation(immunisation.reason?.FirstDisplayValue ?? immunisation.reasonText),
             };
-            AddExtension(immunization, new KeyValuePair<string, string>("http://fhir.mireto.com/notes", immunisation.notes), false);
-            AddAssociatedEncounter(immunization, immunisation.ConsultIdAsString);
+            FhirUtils.AddExtension(immunization, new KeyValuePair<string, string>("http://fhir.mireto.com/notes", immunisation.notes), false);
+            FhirUtils.AddAssociatedEncounter(immunization, immunisation.ConsultIdAsString);
             return immunization;
         }
 
@@ -246,23 +247,23 @@ namespace VisionRestApiAdapter.Melnevex
         {
             var observation = ObservationResource(referral);
             var category = referral is CareRecordRequest ? "Request" : "Referral";
-            var describe = SeparatedStrings(", ", category, referral.base_type == null ? null : AddLabel(referral.base_type.FirstDisplayValue, "Type"),
-                referral.inpatient == null ? null : AddLabel(referral.inpatient.FirstDisplayValue, "In/Out"),
-                referral.source == null ? null : AddLabel(referral.source.FirstDisplayValue, "Source"),
-                referral.urgency == null ? null : AddLabel(referral.urgency.FirstDisplayValue, "Urgency"),
-                referral.status == null ? null : AddLabel(referral.status.FirstDisplayValue, "Status"));
-            AddExtension(observation, new KeyValuePair<string, string>("http://fhir.mireto.com/notes", describe), false);
+            var describe = SeparatedStrings(", ", category, referral.base_type == null ? null : Utils.AddLabel(referral.base_type.FirstDisplayValue, "Type"),
+                referral.inpatient == null ? null : Utils.AddLabel(referral.inpatient.FirstDisplayValue, "In/Out"),
+                referral.source == null ? null : Utils.AddLabel(referral.source.FirstDisplayValue, "Source"),
+                referral.urgency == null ? null : Utils.AddLabel(referral.urgency.FirstDisplayValue, "Urgency"),
+                referral.status == null ? null : Utils.AddLabel(referral.status.FirstDisplayValue, "Status"));
+            FhirUtils.AddExtension(observation, new KeyValuePair<string, string>("http://fhir.mireto.com/notes", describe), false);
             return observation;
         }
 
         private Resource EntryResource(CareRecordRecall recall)
         {
             var observation = ObservationResource(recall);
-            var describe = SeparatedStrings(", ", "Recall", recall.status == null ? null : AddLabel(recall.status.FirstDisplayValue, "Status"),
-                AddLabel(recall.recalldate, "Recall date"),
-                AddLabel(recall.recalladv, "Advice"));
-            AddExtension(observation, new KeyValuePair<string, string>("http://fhir.mireto.com/notes", describe), false);
-            AddExtension(observation, "http://fhir.mireto.com/codeList", ClinicalCodeableConcept(recall.code2));
+            var describe = SeparatedStrings(", ", "Recall", recall.status == null ? null : Utils.AddLabel(recall.status.FirstDisplayValue, "Status"),
+                Utils.AddLabel(recall.recalldate, "Recall date"),
+                Utils.AddLabel(recall.recalladv, "Advice"));
+            FhirUtils.AddExtension(observation, new KeyValuePair<string, string>("http://fhir.mireto.com/notes", describe), false);
+            FhirUtils.AddExtension(observation, "http://fhir.mireto.com/codeList", ClinicalCodeableConcept(recall.code2));
             return observation;
         }
 
@@ -272,8 +273,8 @@ namespace VisionRestApiAdapter.Melnevex
             medicationPrescription.Dispense = DispenseInformation(repeat);
             medicationPrescription.Status = PrescriptionStatus(repeat);
             medicationPrescription.Prescriber = ClinicianAsResourceReference(repeat.PrecribnoAsString, repeat.ClinicianAsString);
-            AddExtension(medicationPrescription, new KeyValuePair<string, string>("http://fhir.mireto.com/prescriptionType", Utils.PrescriptionType.RepeatMaster.ToString()), false);
-            if (!string.IsNullOrEmpty(repeat.last_issue)) AddExtension(medicationPrescription, new KeyValuePair<string, string>("http://fhir.mireto.com/lastIssueDate", repeat.last_issue), false);
+            FhirUtils.AddExtension(medicationPrescription, new KeyValuePair<string, string>("http://fhir.mireto.com/prescriptionType", Utils.PrescriptionType.RepeatMaster.ToString()), false);
+            if (!string.IsNullOrEmpty(repeat.last_issue)) FhirUtils.AddExtension(medicationPrescription, new KeyValuePair<string, string>("http://fhir.mireto.com/lastIssueDate", repeat.last_issue), false);
             return medicationPrescription;
         }
 
@@ -283,7 +284,7 @@ namespace VisionRestApiAdapter.Melnevex
             medicationPrescription.Dispense = DispenseInformation((CareRecordBaseTherapy)therapy);
             medicationPrescription.Status = PrescriptionStatus(therapy);
             medicationPrescription.Prescriber = ClinicianAsResourceReference(therapy.sign_gpAsString, therapy.PrecribnoAsString, therapy.ClinicianAsString);
-            AddExtension(medicationPrescription, new KeyValuePair<string, string>("http://fhir.mireto.com/prescriptionType", therapy.prescriptionType.ToString()), false);
+            FhirUtils.AddExtension(medicationPrescription, new KeyValuePair<string, string>("http://fhir.mireto.com/prescriptionType", therapy.prescriptionType.ToString()), false);
             return medicationPrescription;
         }
 
@@ -315,13 +316,13 @@ namespace VisionRestApiAdapter.Melnevex
         {
             if (visionCoding == null) return null;
 
-            if (IsNullOrEmpty(visionCoding.coding)) return CreateCodeableConcept(visionCoding.text);
+            if (Utils.IsNullOrEmpty(visionCoding.coding)) return CreateCodeableConcept(visionCoding.text);
 
             var result = new CodeableConcept { Coding = new List<Coding>() };
             foreach (var c in visionCoding.coding)
             {
                 result.Coding.Add(CreateCoding(c.system, c.code, c.display, UriKind.Absolute));
-                AddGenericFhirCoding(result, c.system, c.code, c.display);
+                FhirUtils.AddGenericFhirCoding(result, c.system, c.code, c.display);
             }
             result.Text = string.IsNullOrEmpty(visionCoding.text) ? visionCoding.coding[0].display : visionCoding.text;
             return result;
@@ -355,8 +356,8 @@ namespace VisionRestApiAdapter.Melnevex
 
         private static Period EncounterPeriod(CareRecordConsultation consultation)
         {
-            var start = FhirConcatDateAndTime(consultation.eventdate, consultation.start_time);
-            var end = FhirConcatDateAndTime(consultation.eventdate, consultation.end_time);
+            var start = DateUtils.FhirConcatDateAndTime(consultation.eventdate, consultation.start_time);
+            var end = DateUtils.FhirConcatDateAndTime(consultation.eventdate, consultation.end_time);
             return CreatePeriod(start, end);
         }
 
@@ -400,8 +401,8 @@ namespace VisionRestApiAdapter.Melnevex
             {
                 new Observation.ObservationReferenceRangeComponent
                 {
-                    Low = ToQuanity(start),
-                    High = ToQuanity(end),
+                    Low = FhirUtils.ToQuanity(start),
+                    High = FhirUtils.ToQuanity(end),
                 },
             };
         }
