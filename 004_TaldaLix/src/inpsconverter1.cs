@@ -2,6 +2,7 @@ using Common;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using LanderioConverter = TaldaLix.InpsConverter;
 
 namespace TaldaLix.Melnevex
 {
@@ -234,7 +235,7 @@ namespace TaldaLix.Melnevex
             }
             var diagnosis = factory.Diagnosis(ToReadCodedItemOrCommentNote(condition.Code, out string additionalText));
             diagnosis.EventDate = LanderioConverter.ToFlexibleDate(condition.DateAsserted);
-            diagnosis.Text = new[] { condition.Notes, additionalText }.JoinStrings();
+            diagnosis.Text = Utils.JoinStrings(condition.Notes, additionalText);
             return diagnosis;
         }
 
@@ -411,7 +412,7 @@ namespace TaldaLix.Melnevex
         {
             var diagnosis = factory.Diagnosis(ToReadCodedItemOrCommentNote(observation.Name, out string additionalText));
             diagnosis.EventDate = LanderioConverter.ToFlexibleDate(observation.Issued);
-            diagnosis.Text = new[] { observation.Comments, additionalText }.JoinStrings();
+            diagnosis.Text = Utils.JoinStrings(observation.Comments, additionalText);
             return diagnosis;
         }
 
@@ -424,7 +425,7 @@ namespace TaldaLix.Melnevex
             var journalEntry = factory.JournalEntry(ToReadCodedItemOrCommentNote(observation.Name, out string additionalText),
                 decimal.ToDouble(quantity.Value.Value), quantity.Units);
             journalEntry.EventDate = LanderioConverter.ToFlexibleDate(observation.Issued);
-            journalEntry.Text = new[] { observation.Comments, additionalText }.JoinStrings();
+            journalEntry.Text = Utils.JoinStrings(observation.Comments, additionalText);
             return journalEntry;
         }
 

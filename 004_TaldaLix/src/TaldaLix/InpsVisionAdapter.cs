@@ -8,6 +8,7 @@ using AdditionalFhirResources;
 using Common;
 using InpsMigPatientGateway;
 using PatientGateway;
+using IUser = PatientGateway.IUser;
 
 namespace TaldaLix
 {
@@ -23,7 +24,7 @@ namespace TaldaLix
         private IUser _user;
         private List<string> _serviceContextMru;
 
-        public IInpsConverter Converter { get; set; }
+        public ILanderioConverter Converter { get; set; }
 
         private string[] ServiceContextMru
         {

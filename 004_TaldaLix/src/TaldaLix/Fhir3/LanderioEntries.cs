@@ -1,9 +1,11 @@
+extern alias stu3;
 using System.Collections.Generic;
 using System.Linq;
 using Common;
 using Fhir3;
-using Hl7.Fhir.Model;
+using stu3::Hl7.Fhir.Model;
 using PatientGateway;
+using LanderioConverter = TaldaLix.InpsConverter;
 
 namespace TaldaLix.Fhir3
 {

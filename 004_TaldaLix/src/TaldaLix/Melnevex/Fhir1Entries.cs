@@ -6,9 +6,12 @@ namespace TaldaLix.Melnevex
     using global::Melnevex;
     using Hl7.Fhir.Model;
     using PatientGateway;
+    using LanderioConverter = TaldaLix.InpsConverter;
 
     public class Fhir1Entries : FhirEntries<BundleEntry>
     {
+        private ResourceReference _patientReference;
+
         public Fhir1Entries(IPatientDetail patientDetail) : base(patientDetail)
         {
         }

@@ -6,7 +6,7 @@ namespace TaldaLix
 {
     public class GatewayConnectionStringBuilder : ConnectionSettings
     {
-        private const SystemType InpsType = SystemType.Gateway;
+        private const SystemType InpsType = SystemType.Vision;
 
         public GatewayConnectionStringBuilder(DbConnectionStringBuilder connectionStringBuilder, Action onChangeHandler, Action onFhirChangeHandler)
             : base(connectionStringBuilder, onChangeHandler, onFhirChangeHandler, InpsType)

@@ -19,13 +19,13 @@ namespace TaldaLix
         public const string ProblemNameExtension = "http://www.inps.co.uk/MIG/Record/ProblemName";
 
 
-        public static IInpsConverter Create(string fhir)
+        public static ILanderioConverter Create(string fhir)
         {
             if (fhir?.ToLowerInvariant() == "stu3") //STU3
             {
                 return InpsConverter3.Create();
             }
-            return InpsConverter1.Create();
+            return LanderioConverter1.Create();
         }
 
 
@@ -64,7 +64,7 @@ namespace TaldaLix
             dateTimeOffset.HasValue ? FlexibleDate.Create(dateTimeOffset.Value.DateTime, DatePrecision.Day) : null;
 
 
-        public static void AddEntry(this ICollection<IEntry> list, IEntry entry, FlexibleDate encounterDate)
+        public static void AddEntry(this ICollection<IEntry> list, IEntry entry, FlexibleDate encounterDate = null)
         {
             if (entry == null)
             {

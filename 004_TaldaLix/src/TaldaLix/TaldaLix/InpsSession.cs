@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using Common;
 using PatientGateway;
+using IUser = PatientGateway.IUser;
 
 namespace TaldaLix
 {

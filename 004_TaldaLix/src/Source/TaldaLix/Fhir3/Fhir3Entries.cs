@@ -1,16 +1,20 @@
+extern alias stu3;
 using System;
 using System.Collections.Generic;
 using Common;
 using Fhir3;
-using Hl7.Fhir.Model;
+using stu3::Hl7.Fhir.Model;
 using PatientGateway;
 using Utils = Common.Utils;
 using Task = System.Threading.Tasks.Task;
+using LanderioConverter = TaldaLix.InpsConverter;
 
 namespace TaldaLix.Fhir3
 {
 	public class Fhir3Entries : FhirEntries<DomainResource>
 	{
+		private ResourceReference _patientReference;
+
 		public Fhir3Entries(IPatientDetail patientDetail) : base(patientDetail)
 		{
 		}

@@ -1,9 +1,10 @@
+extern alias stu3;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using Common;
 using Fhir3;
-using Hl7.Fhir.Model;
+using stu3::Hl7.Fhir.Model;
 using PatientGateway;
 
 namespace TaldaLix.Fhir3
@@ -12,9 +13,9 @@ namespace TaldaLix.Fhir3
     /// <summary>
     ///     Convert responses for STU3.
     /// </summary>
-    public class InpsConverter3 : JsonConverter3, IInpsConverter
+    public class InpsConverter3 : JsonConverter3, ILanderioConverter
     {
-        public static IInpsConverter Create()
+        public static ILanderioConverter Create()
         {
             return new InpsConverter3();
         }
@@ -336,7 +337,7 @@ namespace TaldaLix.Fhir3
         /// <returns></returns>
         private static IPatientDetail ToPatientDetail(Condition condition, IPatient patient, IObjectFactory factory)
         {
-            var entries = InpsEntries.Create(condition, factory);
+            var entries = LanderioEntries.Create(condition, factory);
             return factory.PatientDetail(patient, entries);
         }
 
@@ -351,7 +352,7 @@ namespace TaldaLix.Fhir3
         {
             var resources = bundleEntries.Select(e => e.Resource).Cast<DomainResource>().ToList();
             var encounter = resources.CheckEntriesAndGetEncounter();
-            var entries = InpsEntries.Create(encounter, resources, factory);
+            var entries = LanderioEntries.Create(encounter, resources, factory);
             return factory.PatientDetail(patient, entries);
         }
     }
