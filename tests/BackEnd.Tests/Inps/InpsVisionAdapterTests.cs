@@ -333,6 +333,23 @@ namespace BackEnd.Tests.Inps
         }
 
         [Fact]
+        public void WrapperRefusesUnknownResourcesQueriesAndMethods()
+        {
+            var system = Connect();
+            Assert.StartsWith("Clinical System Wrapper (TaldaLix.InpsVisionAdapter)", system.Name);
+            Assert.Equal("Unknown resource (Unknown)", Assert.Throws<ArgumentException>(() => system.Get("Unknown/1", NoHeaders)).Message);
+            Assert.StartsWith("Command URI is not well formed", Assert.Throws<ArgumentException>(() => system.Get("Patient/<1>", NoHeaders)).Message);
+            Assert.Equal("Invalid identifier type for Patient query (CHI)", Assert.Throws<ArgumentException>(() => system.Get("Patient?identifier=CHI|1", NoHeaders)).Message);
+            Assert.Equal("Unknown parameter for \"Patient\" query", Assert.Throws<ArgumentException>(() => system.Get("Patient?a=1&b=2&c=3", NoHeaders)).Message);
+            Assert.Equal("Unknown parameter for \"Other\" query", Assert.Throws<ArgumentException>(() => system.Get("Other?code.coding.code=OTHER", NoHeaders)).Message);
+            Assert.StartsWith("Unknown parameter for \"ValueSet\" query", Assert.Throws<ArgumentException>(() => system.Get("ValueSet?name=x", NoHeaders)).Message);
+            Assert.Equal("Expected Schedule?date=yyyy-mm-dd", Assert.Throws<ArgumentException>(() => system.Get("Schedule?day=2026-12-10", NoHeaders)).Message);
+            Assert.Equal("Invalid parameter for Post \"Patient\"", Assert.Throws<ArgumentException>(() => system.Post($"Patient?id={Mary}", "{}", NoHeaders)).Message);
+            Assert.Throws<NotImplementedException>(() => system.Put($"Patient/{Mary}", "{}", NoHeaders));
+            Assert.Throws<NotImplementedException>(() => system.Delete($"Patient/{Mary}", NoHeaders));
+        }
+
+        [Fact]
         public void OverrideHeaderSwitchesTheFhirVersionPerRequest()
         {
             var system = Connect();
