@@ -104,7 +104,7 @@ namespace Hl7.Fhir.Model
 
     public class Identifier : Element
     {
-        public enum IdentifierUse { Usual, Official, Temp, Secondary }
+        public enum IdentifierUse { Secondary }
 
         public Identifier() { }
         public Identifier(Uri system, string value) { System = system; Value = value; }
@@ -124,7 +124,7 @@ namespace Hl7.Fhir.Model
 
     public class Address : Element
     {
-        public enum AddressUse { Home, Work, Temp, Old }
+        public enum AddressUse { Home, Work }
 
         public AddressUse? Use { get; set; }
         public string Text { get; set; }
@@ -136,8 +136,8 @@ namespace Hl7.Fhir.Model
 
     public class Contact : Element
     {
-        public enum ContactSystem { Phone, Fax, Email, Url }
-        public enum ContactUse { Home, Work, Temp, Old, Mobile }
+        public enum ContactSystem { Phone, Fax, Email }
+        public enum ContactUse { Home, Work, Mobile }
 
         public ContactSystem? System { get; set; }
         public string Value { get; set; }
@@ -261,8 +261,8 @@ namespace Hl7.Fhir.Model
 
     public class Encounter : Resource
     {
-        public enum EncounterState { Planned, InProgress, Onleave, Finished, Cancelled }
-        public enum EncounterClass { Inpatient, Outpatient, Ambulatory, Emergency, Home, Field, Daytime, Virtual }
+        public enum EncounterState { Finished }
+        public enum EncounterClass { Ambulatory }
 
         public class EncounterParticipantComponent : Element
         {
@@ -280,9 +280,9 @@ namespace Hl7.Fhir.Model
 
     public class Observation : Resource
     {
-        public enum ObservationStatus { Registered, Preliminary, Final, Amended, Cancelled, EnteredInError }
-        public enum ObservationReliability { Ok, Ongoing, Early, Questionable, Calibrating, Error, Unknown }
-        public enum ObservationRelationshipType { HasComponent, HasMember, DerivedFrom, SequelTo, ReplacedBy, QualifiedBy, InterferedBy }
+        public enum ObservationStatus { Final, EnteredInError }
+        public enum ObservationReliability { Unknown }
+        public enum ObservationRelationshipType { HasComponent }
 
         public class ObservationReferenceRangeComponent : Element
         {
@@ -326,7 +326,7 @@ namespace Hl7.Fhir.Model
     {
         public enum Criticality { Fatal, High, Medium, Low, Unableassess }
         public enum SensitivityType { Allergy, Intolerance, Unknown }
-        public enum SensitivityStatus { Suspected, Confirmed, Refuted, Resolved, Unconfirmed, EnteredInError }
+        public enum SensitivityStatus { Suspected, Confirmed, Refuted, Unconfirmed, EnteredInError }
 
         public Criticality? Criticality_ { get; set; }
         public SensitivityType? SensitivityType_ { get; set; }
@@ -359,7 +359,7 @@ namespace Hl7.Fhir.Model
 
     public class MedicationPrescription : Resource
     {
-        public enum MedicationPrescriptionStatus { Active, Paused, Completed, EnteredInError, Stopped, Superceded }
+        public enum MedicationPrescriptionStatus { Active, Completed, Stopped }
 
         public class MedicationPrescriptionDosageInstructionComponent : Element
         {
@@ -430,7 +430,5 @@ namespace Hl7.Fhir.Serialization
     public static class FhirParser
     {
         public static Bundle ParseBundleFromJson(string json) => (Bundle)FhirJson.Read(Newtonsoft.Json.Linq.JObject.Parse(json), typeof(Bundle));
-
-        public static Resource ParseResourceFromJson(string json) => (Resource)FhirJson.Read(Newtonsoft.Json.Linq.JObject.Parse(json), typeof(Resource));
     }
 }

@@ -116,7 +116,7 @@ namespace Hl7.Fhir.Model
 
     public class HumanName : Element
     {
-        public enum NameUse { Usual, Official, Temp, Nickname, Anonymous, Old, Maiden }
+        public enum NameUse { Official }
 
         public NameUse? Use { get; set; }
         public string Text { get; set; }
@@ -127,7 +127,7 @@ namespace Hl7.Fhir.Model
 
     public class Address : Element
     {
-        public enum AddressUse { Home, Work, Temp, Old }
+        public enum AddressUse { Home, Work }
 
         public AddressUse? Use { get; set; }
         public string Text { get; set; }
@@ -139,8 +139,8 @@ namespace Hl7.Fhir.Model
 
     public class ContactPoint : Element
     {
-        public enum ContactPointSystem { Phone, Fax, Email, Pager, Url, Sms, Other }
-        public enum ContactPointUse { Home, Work, Temp, Old, Mobile }
+        public enum ContactPointSystem { Phone, Fax, Email }
+        public enum ContactPointUse { Home, Work, Mobile }
 
         public ContactPointSystem? System { get; set; }
         public string Value { get; set; }
@@ -206,13 +206,13 @@ namespace Hl7.Fhir.Model
 
     public enum AdministrativeGender { Male, Female, Other, Unknown }
 
-    public enum ObservationStatus { Registered, Preliminary, Final, Amended, Corrected, Cancelled, EnteredInError, Unknown }
+    public enum ObservationStatus { Final, EnteredInError }
 
-    public enum EventStatus { Preparation, InProgress, Suspended, Aborted, Completed, EnteredInError, Unknown }
+    public enum EventStatus { Unknown }
 
     public class Bundle : Resource
     {
-        public enum BundleType { Document, Message, Transaction, TransactionResponse, Batch, BatchResponse, History, Searchset, Collection }
+        public enum BundleType { Collection }
 
         public class EntryComponent : Element
         {
@@ -283,7 +283,7 @@ namespace Hl7.Fhir.Model
 
     public class Encounter : DomainResource
     {
-        public enum EncounterStatus { Planned, Arrived, Triaged, InProgress, Onleave, Finished, Cancelled, EnteredInError, Unknown }
+        public enum EncounterStatus { Finished }
 
         public class ParticipantComponent : Element
         {
@@ -327,7 +327,7 @@ namespace Hl7.Fhir.Model
 
     public class Condition : DomainResource
     {
-        public enum ConditionClinicalStatusCodes { Active, Recurrence, Inactive, Remission, Resolved }
+        public enum ConditionClinicalStatusCodes { Active, Inactive }
 
         public ConditionClinicalStatusCodes? ClinicalStatus { get; set; }
         public List<CodeableConcept> Category { get; set; }
@@ -342,11 +342,11 @@ namespace Hl7.Fhir.Model
 
     public class AllergyIntolerance : DomainResource
     {
-        public enum AllergyIntoleranceClinicalStatus { Active, Inactive, Resolved }
+        public enum AllergyIntoleranceClinicalStatus { Active, Inactive }
         public enum AllergyIntoleranceVerificationStatus { Unconfirmed, Confirmed, Refuted, EnteredInError }
         public enum AllergyIntoleranceType { Allergy, Intolerance }
-        public enum AllergyIntoleranceCategory { Food, Medication, Environment, Biologic }
-        public enum AllergyIntoleranceCriticality { Low, High, UnableToAssess }
+        public enum AllergyIntoleranceCategory { Medication }
+        public enum AllergyIntoleranceCriticality { Low, High }
 
         public class ReactionComponent : Element
         {
@@ -370,7 +370,7 @@ namespace Hl7.Fhir.Model
 
     public class Immunization : DomainResource
     {
-        public enum ImmunizationStatusCodes { Completed, EnteredInError }
+        public enum ImmunizationStatusCodes { Completed }
 
         public class PractitionerComponent : Element
         {
@@ -399,8 +399,8 @@ namespace Hl7.Fhir.Model
 
     public class MedicationRequest : DomainResource
     {
-        public enum MedicationRequestStatus { Active, OnHold, Cancelled, Completed, EnteredInError, Stopped, Draft, Unknown }
-        public enum MedicationRequestIntent { Proposal, Plan, Order, InstanceOrder }
+        public enum MedicationRequestStatus { Active, Completed, Stopped }
+        public enum MedicationRequestIntent { Plan, Order, InstanceOrder }
 
         public class RequesterComponent : Element
         {
@@ -466,7 +466,7 @@ namespace Hl7.Fhir.Model
 
     public class Appointment : DomainResource
     {
-        public enum AppointmentStatus { Proposed, Pending, Booked, Arrived, Fulfilled, Cancelled, Noshow, EnteredInError }
+        public enum AppointmentStatus { Booked }
 
         public class ParticipantComponent : Element
         {

@@ -8,7 +8,7 @@ using Newtonsoft.Json;
 
 namespace PatientGateway
 {
-    public enum DatePrecision { Year, Month, Day, Minute }
+    public enum DatePrecision { Day, Minute }
 
     [JsonConverter(typeof(FlexibleDateConverter))]
     public class FlexibleDate
@@ -57,9 +57,9 @@ namespace PatientGateway
     public enum AllergySeverity { Unknown, Unspecified, Mild, MildNonSerious, Low, ModerateSerious, High, VeryHigh, Severe, MarkedSeverity, ReportedSevere, SevereLifeThreatening, LifeThreatening, Contraindicated }
     public enum AllergyReaction { Unknown, NotKnown, Allergy, Intolerance, Reaction, Adverse, ContactHaematologicalSensitivity }
     public enum AllergyCertainty { Unknown, None, Suspected, Reported, Known, Positive, Confirmed, CarePlanned, NoLongerBelieved, EnteredInError }
-    public enum SmokingStatus { Unknown, NonSmoker, Absolute, Current, Former }
-    public enum SmokingType { Unknown, NotStated, CannotSay, Cigarettes, Cigars, Pipe }
-    public enum AlcoholStatus { Unknown, Never, Former, Current, l1_9, l10_9 }
+    public enum SmokingStatus { NonSmoker, Absolute, Current }
+    public enum SmokingType { Unknown, NotStated, CannotSay, Cigarettes }
+    public enum AlcoholStatus { Former, Current, l1_9, l10_9 }
 
     public class AllergyArgs
     {
