@@ -1,5 +1,5 @@
 // Stand-in for the Hl7.Fhir serializers (no Hl7.Fhir DSTU1 or STU3 package is served here): one reflection-based
-// FHIR JSON reader/writer shared by the DSTU1 and STU3 stand-in models. FHIR conventions: "resourceType",
+// FHIR JSON reader/writer shared by the DSTU1 and STU3 stand-in models, with the model types both versions share. FHIR conventions: "resourceType",
 // camelCase names, choice elements as name + type ("valueQuantity"), enum codes in lower case with hyphens,
 // empty values left out.
 using System;
@@ -167,9 +167,38 @@ namespace Hl7.Fhir.Model
             .ToDictionary(Hl7.Fhir.Serialization.FhirJson.TypeName);
     }
 
+    public interface IExtendable
+    {
+        List<Extension> Extension { get; set; }
+    }
+
     /// <summary>An element that FHIR JSON writes as a plain value.</summary>
     public abstract class Primitive : Element
     {
         public abstract object ObjectValue { get; set; }
+    }
+
+    public class FhirString : Primitive
+    {
+        public FhirString() { }
+        public FhirString(string value) => Value = value;
+        public string Value { get; set; }
+        public override object ObjectValue { get => Value; set => Value = (string)value; }
+    }
+
+    public class Integer : Primitive
+    {
+        public Integer() { }
+        public Integer(int? value) => Value = value;
+        public int? Value { get; set; }
+        public override object ObjectValue { get => Value; set => Value = (int?)value; }
+    }
+
+    public class Id : Primitive
+    {
+        public Id() { }
+        public Id(string value) => Value = value;
+        public string Value { get; set; }
+        public override object ObjectValue { get => Value; set => Value = (string)value; }
     }
 }

@@ -7,11 +7,6 @@ using Hl7.Fhir.Serialization;
 
 namespace Hl7.Fhir.Model
 {
-    public interface IExtendable
-    {
-        List<Extension> Extension { get; set; }
-    }
-
     public static class ExtendableExtensions
     {
         public static void AddExtension(this IExtendable extendable, Uri url, Element value)
@@ -44,36 +39,12 @@ namespace Hl7.Fhir.Model
         public Element Value { get; set; }
     }
 
-    public class FhirString : Primitive
-    {
-        public FhirString() { }
-        public FhirString(string value) => Value = value;
-        public string Value { get; set; }
-        public override object ObjectValue { get => Value; set => Value = (string)value; }
-    }
-
     public class FhirBoolean : Primitive
     {
         public FhirBoolean() { }
         public FhirBoolean(bool? value) => Value = value;
         public bool? Value { get; set; }
         public override object ObjectValue { get => Value; set => Value = (bool?)value; }
-    }
-
-    public class Integer : Primitive
-    {
-        public Integer() { }
-        public Integer(int? value) => Value = value;
-        public int? Value { get; set; }
-        public override object ObjectValue { get => Value; set => Value = (int?)value; }
-    }
-
-    public class Id : Primitive
-    {
-        public Id() { }
-        public Id(string value) => Value = value;
-        public string Value { get; set; }
-        public override object ObjectValue { get => Value; set => Value = (string)value; }
     }
 
     public class Instant : Primitive

@@ -7,11 +7,6 @@ using Hl7.Fhir.Serialization;
 
 namespace Hl7.Fhir.Model
 {
-    public interface IExtendable
-    {
-        List<Extension> Extension { get; set; }
-    }
-
     public static class ExtendableExtensions
     {
         public static void AddExtension(this IExtendable extendable, string uri, Element value, bool isModifier = false)
@@ -54,30 +49,6 @@ namespace Hl7.Fhir.Model
         public Extension(string url, Element value) { Url = url; Value = value; }
         public string Url { get; set; }
         public Element Value { get; set; }
-    }
-
-    public class FhirString : Primitive
-    {
-        public FhirString() { }
-        public FhirString(string value) => Value = value;
-        public string Value { get; set; }
-        public override object ObjectValue { get => Value; set => Value = (string)value; }
-    }
-
-    public class Integer : Primitive
-    {
-        public Integer() { }
-        public Integer(int? value) => Value = value;
-        public int? Value { get; set; }
-        public override object ObjectValue { get => Value; set => Value = (int?)value; }
-    }
-
-    public class Id : Primitive
-    {
-        public Id() { }
-        public Id(string value) => Value = value;
-        public string Value { get; set; }
-        public override object ObjectValue { get => Value; set => Value = (string)value; }
     }
 
     public class FhirDateTime : Primitive
