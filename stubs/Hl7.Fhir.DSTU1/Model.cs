@@ -75,7 +75,7 @@ namespace Hl7.Fhir.Model
 
     public class Identifier : Element
     {
-        public enum IdentifierUse { Secondary }
+        public enum IdentifierUse { Usual, Official, Temp, Secondary }
 
         public Identifier() { }
         public Identifier(Uri system, string value) { System = system; Value = value; }
@@ -95,7 +95,7 @@ namespace Hl7.Fhir.Model
 
     public class Address : Element
     {
-        public enum AddressUse { Home, Work }
+        public enum AddressUse { Home, Work, Temp, Old }
 
         public AddressUse? Use { get; set; }
         public string Text { get; set; }
@@ -107,8 +107,8 @@ namespace Hl7.Fhir.Model
 
     public class Contact : Element
     {
-        public enum ContactSystem { Phone, Fax, Email }
-        public enum ContactUse { Home, Work, Mobile }
+        public enum ContactSystem { Phone, Fax, Email, Url }
+        public enum ContactUse { Home, Work, Temp, Old, Mobile }
 
         public ContactSystem? System { get; set; }
         public string Value { get; set; }
@@ -232,8 +232,8 @@ namespace Hl7.Fhir.Model
 
     public class Encounter : Resource
     {
-        public enum EncounterState { Finished }
-        public enum EncounterClass { Ambulatory }
+        public enum EncounterState { Planned, InProgress, Onleave, Finished, Cancelled }
+        public enum EncounterClass { Inpatient, Outpatient, Ambulatory, Emergency, Home, Field, Daytime, Virtual }
 
         public class EncounterParticipantComponent : Element
         {
@@ -251,9 +251,9 @@ namespace Hl7.Fhir.Model
 
     public class Observation : Resource
     {
-        public enum ObservationStatus { Final, EnteredInError }
-        public enum ObservationReliability { Unknown }
-        public enum ObservationRelationshipType { HasComponent }
+        public enum ObservationStatus { Registered, Preliminary, Final, Amended, Cancelled, EnteredInError }
+        public enum ObservationReliability { Ok, Ongoing, Early, Questionable, Calibrating, Error, Unknown }
+        public enum ObservationRelationshipType { HasComponent, HasMember, DerivedFrom, SequelTo, Replaces, QualifiedBy, InterferedBy }
 
         public class ObservationReferenceRangeComponent : Element
         {
@@ -297,7 +297,7 @@ namespace Hl7.Fhir.Model
     {
         public enum Criticality { Fatal, High, Medium, Low, Unableassess }
         public enum SensitivityType { Allergy, Intolerance, Unknown }
-        public enum SensitivityStatus { Suspected, Confirmed, Refuted, Unconfirmed, EnteredInError }
+        public enum SensitivityStatus { Suspected, Confirmed, Refuted, Unconfirmed, Resolved, EnteredInError }
 
         public Criticality? Criticality_ { get; set; }
         public SensitivityType? SensitivityType_ { get; set; }
@@ -330,7 +330,7 @@ namespace Hl7.Fhir.Model
 
     public class MedicationPrescription : Resource
     {
-        public enum MedicationPrescriptionStatus { Active, Completed, Stopped }
+        public enum MedicationPrescriptionStatus { Active, Paused, Completed, EnteredInError, Stopped, Superceded }
 
         public class MedicationPrescriptionDosageInstructionComponent : Element
         {

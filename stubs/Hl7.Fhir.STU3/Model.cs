@@ -87,7 +87,7 @@ namespace Hl7.Fhir.Model
 
     public class HumanName : Element
     {
-        public enum NameUse { Official }
+        public enum NameUse { Usual, Official, Temp, Nickname, Anonymous, Old, Maiden }
 
         public NameUse? Use { get; set; }
         public string Text { get; set; }
@@ -98,7 +98,7 @@ namespace Hl7.Fhir.Model
 
     public class Address : Element
     {
-        public enum AddressUse { Home, Work }
+        public enum AddressUse { Home, Work, Temp, Old }
 
         public AddressUse? Use { get; set; }
         public string Text { get; set; }
@@ -110,8 +110,8 @@ namespace Hl7.Fhir.Model
 
     public class ContactPoint : Element
     {
-        public enum ContactPointSystem { Phone, Fax, Email }
-        public enum ContactPointUse { Home, Work, Mobile }
+        public enum ContactPointSystem { Phone, Fax, Email, Pager, Url, Sms, Other }
+        public enum ContactPointUse { Home, Work, Temp, Old, Mobile }
 
         public ContactPointSystem? System { get; set; }
         public string Value { get; set; }
@@ -177,13 +177,13 @@ namespace Hl7.Fhir.Model
 
     public enum AdministrativeGender { Male, Female, Other, Unknown }
 
-    public enum ObservationStatus { Final, EnteredInError }
+    public enum ObservationStatus { Registered, Preliminary, Final, Amended, Corrected, Cancelled, EnteredInError, Unknown }
 
-    public enum EventStatus { Unknown }
+    public enum EventStatus { Preparation, InProgress, Suspended, Aborted, Completed, EnteredInError, Unknown }
 
     public class Bundle : Resource
     {
-        public enum BundleType { Collection }
+        public enum BundleType { Document, Message, Transaction, TransactionResponse, Batch, BatchResponse, History, Searchset, Collection }
 
         public class EntryComponent : Element
         {
@@ -254,7 +254,7 @@ namespace Hl7.Fhir.Model
 
     public class Encounter : DomainResource
     {
-        public enum EncounterStatus { Finished }
+        public enum EncounterStatus { Planned, Arrived, Triaged, InProgress, Onleave, Finished, Cancelled, EnteredInError, Unknown }
 
         public class ParticipantComponent : Element
         {
@@ -298,7 +298,7 @@ namespace Hl7.Fhir.Model
 
     public class Condition : DomainResource
     {
-        public enum ConditionClinicalStatusCodes { Active, Inactive }
+        public enum ConditionClinicalStatusCodes { Active, Recurrence, Inactive, Remission, Resolved }
 
         public ConditionClinicalStatusCodes? ClinicalStatus { get; set; }
         public List<CodeableConcept> Category { get; set; }
@@ -313,11 +313,11 @@ namespace Hl7.Fhir.Model
 
     public class AllergyIntolerance : DomainResource
     {
-        public enum AllergyIntoleranceClinicalStatus { Active, Inactive }
+        public enum AllergyIntoleranceClinicalStatus { Active, Inactive, Resolved }
         public enum AllergyIntoleranceVerificationStatus { Unconfirmed, Confirmed, Refuted, EnteredInError }
         public enum AllergyIntoleranceType { Allergy, Intolerance }
-        public enum AllergyIntoleranceCategory { Medication }
-        public enum AllergyIntoleranceCriticality { Low, High }
+        public enum AllergyIntoleranceCategory { Food, Medication, Environment, Biologic }
+        public enum AllergyIntoleranceCriticality { Low, High, UnableToAssess }
 
         public class ReactionComponent : Element
         {
@@ -341,7 +341,7 @@ namespace Hl7.Fhir.Model
 
     public class Immunization : DomainResource
     {
-        public enum ImmunizationStatusCodes { Completed }
+        public enum ImmunizationStatusCodes { Completed, EnteredInError }
 
         public class PractitionerComponent : Element
         {
@@ -370,8 +370,8 @@ namespace Hl7.Fhir.Model
 
     public class MedicationRequest : DomainResource
     {
-        public enum MedicationRequestStatus { Active, Completed, Stopped }
-        public enum MedicationRequestIntent { Plan, Order, InstanceOrder }
+        public enum MedicationRequestStatus { Active, OnHold, Cancelled, Completed, EnteredInError, Stopped, Draft, Unknown }
+        public enum MedicationRequestIntent { Proposal, Plan, Order, InstanceOrder }
 
         public class RequesterComponent : Element
         {
@@ -437,7 +437,7 @@ namespace Hl7.Fhir.Model
 
     public class Appointment : DomainResource
     {
-        public enum AppointmentStatus { Booked }
+        public enum AppointmentStatus { Proposed, Pending, Booked, Arrived, Fulfilled, Cancelled, Noshow, EnteredInError }
 
         public class ParticipantComponent : Element
         {

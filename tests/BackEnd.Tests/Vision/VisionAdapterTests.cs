@@ -185,9 +185,9 @@ namespace BackEnd.Tests.Vision
         }
 
         private const string Dstu1Consultation = @"{""resourceType"":""Bundle"",""title"":""Consultation"",""entry"":[
- {""id"":""e1"",""content"":{""resourceType"":""Encounter"",""id"":""e1"",""subject"":{""reference"":""Patient/1002""},""period"":{""start"":""2026-12-01""}}},
+ {""id"":""e1"",""content"":{""resourceType"":""Encounter"",""id"":""e1"",""status"":""in-progress"",""class"":""outpatient"",""subject"":{""reference"":""Patient/1002""},""period"":{""start"":""2026-12-01""}}},
  {""id"":""c1"",""content"":{""resourceType"":""Condition"",""id"":""c1"",""dateAsserted"":""2026-12-01"",""code"":{""coding"":[{""system"":""http://snomed.info/sct"",""code"":""38341003"",""display"":""Hypertension""}]},""notes"":""New diagnosis""}},
- {""id"":""o1"",""content"":{""resourceType"":""Observation"",""id"":""o1"",""issued"":""2026-12-01T10:00:00Z"",""name"":{""coding"":[{""system"":""http://snomed.info/sct"",""code"":""27113001"",""display"":""Body weight""}]},""valueQuantity"":{""value"":70,""units"":""kg""}}},
+ {""id"":""o1"",""content"":{""resourceType"":""Observation"",""id"":""o1"",""status"":""final"",""reliability"":""ok"",""issued"":""2026-12-01T10:00:00Z"",""name"":{""coding"":[{""system"":""http://snomed.info/sct"",""code"":""27113001"",""display"":""Body weight""}]},""valueQuantity"":{""value"":70,""units"":""kg""}}},
  {""id"":""s1"",""content"":{""resourceType"":""Observation"",""id"":""s1"",""issued"":""2026-12-01T10:00:00Z"",""name"":{""coding"":[{""system"":""READ2"",""code"":""2469.""}]},""valueQuantity"":{""value"":150}}},
  {""id"":""d1"",""content"":{""resourceType"":""Observation"",""id"":""d1"",""issued"":""2026-12-01T10:00:00Z"",""name"":{""coding"":[{""system"":""READ2"",""code"":""246A.""}]},""valueQuantity"":{""value"":95}}},
  {""id"":""bp"",""content"":{""resourceType"":""Observation"",""id"":""bp"",""name"":{""coding"":[{""system"":""READ2"",""code"":""246..""}]},""related"":[{""target"":{""reference"":""Observation/s1""}},{""target"":{""reference"":""Observation/d1""}}]}},
@@ -196,12 +196,12 @@ namespace BackEnd.Tests.Vision
  {""id"":""m1"",""content"":{""resourceType"":""MedicationPrescription"",""id"":""m1"",""dateWritten"":""2026-12-01"",""medication"":{""reference"":""Medication/med1"",""display"":""Amlodipine 5mg tablets""},""dosageInstruction"":[{""text"":""One daily""}],""dispense"":{""quantity"":{""value"":28,""units"":""tablet""}}}},
  {""id"":""med1"",""content"":{""resourceType"":""Medication"",""id"":""med1"",""code"":{""coding"":[{""system"":""http://snomed.info/sct"",""code"":""318420003"",""display"":""Amlodipine 5mg tablets""}]}}}]}";
 
-        private const string Stu3Consultation = @"{""resourceType"":""Bundle"",""entry"":[
- {""resource"":{""resourceType"":""Encounter"",""id"":""e1"",""subject"":{""reference"":""Patient/1002""},""period"":{""start"":""2026-12-01""}}},
+        private const string Stu3Consultation = @"{""resourceType"":""Bundle"",""type"":""transaction"",""entry"":[
+ {""resource"":{""resourceType"":""Encounter"",""id"":""e1"",""status"":""in-progress"",""subject"":{""reference"":""Patient/1002""},""period"":{""start"":""2026-12-01""}}},
  {""resource"":{""resourceType"":""Condition"",""id"":""c1"",""assertedDate"":""2026-12-01"",""code"":{""coding"":[{""system"":""http://snomed.info/sct"",""code"":""38341003"",""display"":""Hypertension""}]},""note"":[{""text"":""New diagnosis""}]}},
  {""resource"":{""resourceType"":""Observation"",""id"":""o1"",""issued"":""2026-12-01T10:00:00Z"",""code"":{""coding"":[{""system"":""http://snomed.info/sct"",""code"":""27113001"",""display"":""Body weight""}]},""valueQuantity"":{""value"":70,""unit"":""kg""}}},
  {""resource"":{""resourceType"":""Observation"",""id"":""bp"",""issued"":""2026-12-01T10:00:00Z"",""code"":{""coding"":[{""system"":""http://snomed.info/sct"",""code"":""163020007""}]},""component"":[{""code"":{""coding"":[{""system"":""http://snomed.info/sct"",""code"":""163030003""}]},""valueQuantity"":{""value"":150}},{""code"":{""coding"":[{""system"":""http://snomed.info/sct"",""code"":""163031004""}]},""valueQuantity"":{""value"":95}}]}},
- {""resource"":{""resourceType"":""AllergyIntolerance"",""id"":""a1"",""assertedDate"":""2026-12-01"",""verificationStatus"":""confirmed"",""reaction"":[{""substance"":{""coding"":[{""system"":""http://snomed.info/sct"",""code"":""39732311000001104"",""display"":""Penicillin""}]},""manifestation"":[{""text"":""Rash""}]}]}},
+ {""resource"":{""resourceType"":""AllergyIntolerance"",""id"":""a1"",""assertedDate"":""2026-12-01"",""verificationStatus"":""confirmed"",""criticality"":""unable-to-assess"",""reaction"":[{""substance"":{""coding"":[{""system"":""http://snomed.info/sct"",""code"":""39732311000001104"",""display"":""Penicillin""}]},""manifestation"":[{""text"":""Rash""}]}]}},
  {""resource"":{""resourceType"":""Immunization"",""id"":""i1"",""date"":""2026-12-01"",""vaccineCode"":{""coding"":[{""system"":""http://snomed.info/sct"",""code"":""86198006"",""display"":""Influenza vaccination""}]}}},
  {""resource"":{""resourceType"":""MedicationRequest"",""id"":""m1"",""intent"":""order"",""authoredOn"":""2026-12-01"",""medicationReference"":{""reference"":""#med""},""contained"":[{""resourceType"":""Medication"",""id"":""med"",""code"":{""coding"":[{""system"":""http://snomed.info/sct"",""code"":""318420003"",""display"":""Amlodipine 5mg tablets""}]}}],""dosageInstruction"":[{""text"":""One daily""}],""dispenseRequest"":{""quantity"":{""value"":28,""unit"":""tablet""}}}}]}";
 
@@ -214,6 +214,7 @@ namespace BackEnd.Tests.Vision
             var text = string.Join("\n", added.Select(r => r.ToString()));
             Assert.Equal("Encounter", (string)added[0]["resourceType"]);
             Assert.All(new[] { "38341003", "New diagnosis", "27113001", "86198006", "163020007", "150", "95", "Amlodipine 5mg tablets", "One daily", "Penicillin" }, expected => Assert.Contains(expected, text));
+            Assert.Empty(Added(Connect(fhir), "Patient/1002", @"{""resourceType"":""Bundle"",""entry"":[]}"));
         }
 
         [Theory]

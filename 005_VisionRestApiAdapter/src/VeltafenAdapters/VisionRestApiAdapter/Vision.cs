@@ -106,8 +106,8 @@ namespace VisionRestApiAdapter
 
         public void WriteCareRecord(VisionWrite visionWrite)
         {
-            WriteCareRecord(visionWrite.CareRecord);
-            WriteCareRecord(visionWrite.Attachments);
+            WriteCareRecord(visionWrite?.CareRecord);
+            WriteCareRecord(visionWrite?.Attachments);
         }
 
         private string SetService(string serviceId, string append = null)
