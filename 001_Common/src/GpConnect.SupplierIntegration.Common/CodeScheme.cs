@@ -133,7 +133,7 @@ namespace Common
             if (suffix < 11) return stripCode; // Not a valid EMIS code suffix, which is formed from adding 10 to a 2-char Read V2 rank, making 10 min
             // Remove the Read v2 rank adjustment
             suffix -= 10;
-            return $"{stripCode}-{suffix:D}";
+            return $"{stripCode}-{suffix:D2}";
 
         }
     }        

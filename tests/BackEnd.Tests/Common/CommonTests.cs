@@ -81,6 +81,7 @@ namespace BackEnd.Tests.Common
 
         [Theory]
         [InlineData("39815-10", "3981520", "39815-10")]
+        [InlineData("39815-05", "3981515", "39815-05")]
         [InlineData("H33", "H33..00", "H33")]
         [InlineData("H33-99", "H33..00", "H33")]
         [InlineData("H33-xx", "H33..00", "H33")]
