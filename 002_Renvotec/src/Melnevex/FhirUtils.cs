@@ -342,7 +342,7 @@ namespace Melnevex
 
         public static CodeableConcept CreateCodeableConcept(string scheme, string code, string value, string altScheme, string altCode, string displayTerm = null, UriKind uriKind = UriKind.Relative)
         {
-            var codeableConcept = CreateCodeableConcept(scheme, code, value, uriKind);
+            var codeableConcept = CreateCodeableConcept(scheme, code, value, uriKind) ?? CreateCodeableConcept(displayTerm);
 
             if (!string.IsNullOrEmpty(displayTerm))
             {
@@ -351,6 +351,8 @@ namespace Melnevex
 
             if (!string.IsNullOrEmpty(altScheme) && !string.IsNullOrEmpty(altCode))
             {
+                codeableConcept = codeableConcept ?? new CodeableConcept();
+                codeableConcept.Coding = codeableConcept.Coding ?? new List<Coding>();
                 codeableConcept.Coding.Add(CreateCoding(altScheme, altCode, value, uriKind));
             }
 

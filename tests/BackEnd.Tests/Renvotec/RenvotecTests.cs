@@ -216,6 +216,19 @@ namespace BackEnd.Tests.Renvotec
             Assert.True(BloodPressureLink.IsBloodPressure(Parent("a", "b")));
             Assert.False(BloodPressureLink.IsBloodPressure(Reading("p", "246..", 1)));
             Assert.False(BloodPressureLink.IsBloodPressure(Reading("w", "22A..", 1)));
+
+            var loincFirst = FhirUtils.CreateResourceEntry(new Observation { Id = "l", Name = FhirUtils.CreateCodeableConcept("http://loinc.org", "8480-6", "Systolic", UriKind.Absolute) });
+            ((Observation)loincFirst.Resource).Name.AddCoding("READ2", "2469.", "Systolic");
+            Assert.True(BloodPressureLink.IsBloodPressure(loincFirst));
+        }
+
+        [Fact]
+        public void CodeableConceptTakesTheAlternativeCodeOrDisplayTermWithoutAPrimaryCode()
+        {
+            var alternative = FhirUtils.CreateCodeableConcept("READ2", null, "BP", "SNOMED", "163020007");
+            Assert.Equal(new[] { "163020007" }, alternative.Coding.Select(c => c.Code));
+            Assert.Equal("BP", alternative.Text);
+            Assert.Equal("Blood pressure", FhirUtils.CreateCodeableConcept("READ2", null, null, null, null, "Blood pressure").Text);
         }
     }
 }

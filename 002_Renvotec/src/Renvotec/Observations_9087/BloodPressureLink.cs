@@ -24,7 +24,7 @@ namespace Melnevex
                 return BloodPressureType.None;
             }
 
-            BloodPressureType bpType = codedObs.Name.Coding.Select(GetBloodPressureTypeFromCode).FirstOrDefault();
+            BloodPressureType bpType = codedObs.Name.Coding.Select(GetBloodPressureTypeFromCode).FirstOrDefault(type => type != BloodPressureType.None);
             if (bpType == BloodPressureType.Link && codedObs.Related == null)
             {
                 bpType = BloodPressureType.None;
