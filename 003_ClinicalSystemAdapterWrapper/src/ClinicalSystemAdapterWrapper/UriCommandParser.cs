@@ -133,7 +133,7 @@ namespace ClinicalSystemWrapper
 
 			foreach (var kvpString in query.Split(new[] { '&' }, StringSplitOptions.RemoveEmptyEntries))
 			{
-				split = kvpString.Split('=');
+				split = kvpString.Split(new[] { '=' }, 2);
 				var value = (split.Length == 2) ? split[1] : string.Empty;
 				output.Add(new KeyValuePair<string, string>(split[0], value));
 			}

@@ -269,6 +269,7 @@ namespace BackEnd.Tests.Inps
         public void ValueSetIsEmpty(string fhir)
         {
             Assert.Equal(string.Empty, Connect(fhir).Get("ValueSet?identifier=anything", NoHeaders));
+            Assert.Equal(string.Empty, Connect(fhir).Get("ValueSet?identifier=YWI=", NoHeaders));
         }
 
         [Fact]
