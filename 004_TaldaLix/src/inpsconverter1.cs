@@ -541,6 +541,10 @@ namespace TaldaLix.Melnevex
             {
                 return AllergyReaction.Intolerance;
             }
+            if (allergy?.SensitivityType_ == AllergyIntolerance.SensitivityType.Allergy)
+            {
+                return AllergyReaction.Allergy;
+            }
             return AllergyReaction.NotKnown;
         }
 
@@ -552,7 +556,7 @@ namespace TaldaLix.Melnevex
              * Refuted	         Unconfirmed    Confirmed false
              * Entered In Error  Entered In Error  AllergyIntolerance-clinicalstatus-entered-in-error
              */
-            switch (allergy?.Status ?? AllergyIntolerance.SensitivityStatus.Unconfirmed)
+            switch (allergy?.Status ?? AllergyIntolerance.SensitivityStatus.Confirmed)
             {
                 case AllergyIntolerance.SensitivityStatus.EnteredInError:
                     return AllergyCertainty.EnteredInError;

@@ -255,7 +255,7 @@ namespace TaldaLix
 
         public void AddToPatientRecord(string patientId, string data, string operation = null)
         {
-            IPatient patient = _session.GetCachedPatient(patientId) ?? DoGetDemographics(patientId);
+            IPatient patient = _session?.GetCachedPatient(patientId) ?? DoGetDemographics(patientId);
 
             if (patient == null)
             {
@@ -272,6 +272,7 @@ namespace TaldaLix
 
         public string GetOrganisation(string identifier)
         {
+            RequestLogin();
             if (identifier?.Replace('_', '-') != _session.OrganisationId)
             {
                 throw new ArgumentException("The provided identifier does not match the current organisation");
@@ -281,11 +282,13 @@ namespace TaldaLix
 
         public string GetUser(string identifier)
         {
+            RequestLogin();
             return Converter.FromUser(_session.GetPractitioner(identifier, false));
         }
 
         public string GetLocation(string identifier)
         {
+            RequestLogin();
             return Converter.FromLocation(_session.GetLocation(identifier));
         }
 

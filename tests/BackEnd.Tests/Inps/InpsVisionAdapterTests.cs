@@ -221,6 +221,20 @@ namespace BackEnd.Tests.Inps
             Assert.All(new[] { "G20..", "New diagnosis", "22A..", "\"value\": 150", "\"value\": 95", "65ED.", "B42", "Amlodipine 5mg tablets", "One daily", "Penicillin", "dr.brown" }, expected => Assert.Contains(expected, text));
         }
 
+        [Fact]
+        public void AllergyCertaintyAndTypeKeepTheirMeaning()
+        {
+            var system = Connect();
+            Assert.Equal("suspected", (string)RecordById(system)["N2"]["status"]);
+            var dstu1 = Added(system, $"Patient/{Mary}", @"{""resourceType"":""Bundle"",""entry"":[{""id"":""e"",""content"":{""resourceType"":""Encounter"",""id"":""e"",""subject"":{""reference"":""Patient/9434765870""},""period"":{""start"":""2026-12-03""}}},
+ {""id"":""a"",""content"":{""resourceType"":""AllergyIntolerance"",""id"":""a"",""recordedDate"":""2026-12-03"",""sensitivityType"":""allergy"",""extension"":[{""url"":""http://fhir.mireto.com/drugList"",""valueCodeableConcept"":{""coding"":[{""system"":""SNOMED"",""code"":""39732311000001104"",""display"":""Penicillin""}]}}]}}]}").Single(r => (string)r["resourceType"] == "AllergyIntolerance");
+            Assert.Equal(new[] { "confirmed", "allergy" }, new[] { (string)dstu1["status"], (string)dstu1["sensitivityType"] });
+
+            var stu3 = Added(Connect(Stu3), $"Patient/{Mary}", @"{""resourceType"":""Bundle"",""type"":""transaction"",""entry"":[{""resource"":{""resourceType"":""Encounter"",""id"":""e"",""status"":""in-progress"",""subject"":{""reference"":""Patient/9434765870""},""period"":{""start"":""2026-12-03""}}},
+ {""resource"":{""resourceType"":""AllergyIntolerance"",""id"":""a"",""assertedDate"":""2026-12-03"",""verificationStatus"":""confirmed"",""type"":""allergy"",""category"":[""medication""],""reaction"":[{""substance"":{""coding"":[{""system"":""http://snomed.info/sct"",""code"":""39732311000001104"",""display"":""Penicillin""}]}}]}}]}").Single(r => (string)r["resourceType"] == "AllergyIntolerance");
+            Assert.Equal("allergy", (string)stu3["type"]);
+        }
+
         [Theory]
         [InlineData("", @"{""resourceType"":""Bundle"",""entry"":[{""id"":""c"",""content"":{""resourceType"":""Condition"",""id"":""c"",""dateAsserted"":""2026-12-02"",""code"":{""text"":""Feeling better""},""notes"":""Single condition""}}]}")]
         [InlineData(Stu3, @"{""resourceType"":""Bundle"",""entry"":[{""resource"":{""resourceType"":""Condition"",""id"":""c"",""assertedDate"":""2026-12-02"",""code"":{""text"":""Feeling better""},""note"":[{""text"":""Single condition""}]}}]}")]
@@ -294,6 +308,18 @@ namespace BackEnd.Tests.Inps
             Assert.Equal(3, invoker.Requests.Count);
             Assert.Equal("Service context", invoker.Requests[0].Label);
             Assert.Equal(new[] { "Login failed", "Login failed" }, invoker.Requests.Skip(1).Select(r => r.Message));
+        }
+
+        [Fact]
+        public void PostAndOrganisationAsFirstRequestsLogInFirst()
+        {
+            var poster = Connect(login: ";User=dr.brown");
+            poster.Invoker = new InvokerStub(Login("dr.brown", "brown-pass", "A12345_1"));
+            Assert.Null(poster.Post($"Patient/{Mary}", Dstu1Consultation, NoHeaders));
+
+            var reader = Connect(login: ";User=dr.brown");
+            reader.Invoker = new InvokerStub(Login("dr.brown", "brown-pass", "A12345_1"));
+            Assert.Equal("Organization", (string)JObject.Parse(reader.Get("Organization/A12345_1", NoHeaders))["resourceType"]);
         }
 
         [Fact]

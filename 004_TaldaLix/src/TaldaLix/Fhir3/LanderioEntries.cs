@@ -185,7 +185,7 @@ namespace TaldaLix.Fhir3
             }
         }
 
-        static AllergyReaction ToReaction(AllergyIntolerance.AllergyIntoleranceType? allergyType) => !allergyType.HasValue || allergyType != AllergyIntolerance.AllergyIntoleranceType.Intolerance ? AllergyReaction.Unknown : AllergyReaction.Intolerance;
+        static AllergyReaction ToReaction(AllergyIntolerance.AllergyIntoleranceType? allergyType) => allergyType == AllergyIntolerance.AllergyIntoleranceType.Allergy ? AllergyReaction.Allergy : !allergyType.HasValue || allergyType != AllergyIntolerance.AllergyIntoleranceType.Intolerance ? AllergyReaction.Unknown : AllergyReaction.Intolerance;
 
         static AllergySeverity ToSeverity(AllergyIntolerance.AllergyIntoleranceCriticality? criticality)
         {

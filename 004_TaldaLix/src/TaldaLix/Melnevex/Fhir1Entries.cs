@@ -615,7 +615,7 @@ namespace TaldaLix.Melnevex
                 case AllergyCertainty.Confirmed:
                     return AllergyIntolerance.SensitivityStatus.Confirmed;
                 case AllergyCertainty.Reported:
-                    return AllergyIntolerance.SensitivityStatus.Refuted;
+                    return AllergyIntolerance.SensitivityStatus.Suspected;
                 default:
                     return AllergyIntolerance.SensitivityStatus.Suspected;
             }
