@@ -172,6 +172,7 @@ namespace BackEnd.Tests.Vision
             Assert.Equal("instance-order", (string)record["212"]["intent"]);
             Assert.Equal("order", (string)record["213"]["intent"]);
             Assert.Equal("Amoxicillin 500mg capsules", (string)record["213"]["contained"][0]["code"]["text"]);
+            Assert.DoesNotContain("402", Record(Connect(Stu3), "1002").Select(r => (string)r["id"]));
         }
 
         [Theory]

@@ -293,6 +293,7 @@ namespace VisionRestApiAdapter.Fhir3
         private DomainResource EntryResource(CareRecordTherapy therapy)
         {
             var prescription = Presciption(therapy);
+            if (prescription == null) return null;
             prescription.Status = PrescriptionStatus(therapy);
             prescription.Intent = therapy.prescriptionType == PrescriptionType.RepeatIssue
                 ? MedicationRequest.MedicationRequestIntent.InstanceOrder : MedicationRequest.MedicationRequestIntent.Order;
@@ -305,6 +306,7 @@ namespace VisionRestApiAdapter.Fhir3
         private DomainResource EntryResource(CareRecordRepeat repeat)
         {
             var prescription = Presciption(repeat);
+            if (prescription == null) return null;
             prescription.Status = PrescriptionStatus(repeat);
             prescription.Intent = MedicationRequest.MedicationRequestIntent.Plan;
             prescription.DispenseRequest = DispenseInformation(repeat);
