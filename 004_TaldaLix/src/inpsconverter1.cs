@@ -2,7 +2,6 @@ using Common;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using LanderioConverter = TaldaLix.InpsConverter;
 
 namespace TaldaLix.Melnevex
 {
@@ -13,14 +12,14 @@ namespace TaldaLix.Melnevex
     /// <summary>
     /// Converter for converting Galrifen patient data to and from FHIR "standard" format
     /// </summary>
-    public class LanderioConverter1 : JsonConverter1, ILanderioConverter, IDataConverter
+    public class InpsConverter1 : JsonConverter1, IInpsConverter, IDataConverter
     {
         /// <summary>
-        /// Create an ILanderioConverter instance
+        /// Create an IInpsConverter instance
         /// </summary>
-        public static ILanderioConverter Create()
+        public static IInpsConverter Create()
         {
-            return new LanderioConverter1();
+            return new InpsConverter1();
         }
 
         /// <summary>
@@ -156,7 +155,7 @@ namespace TaldaLix.Melnevex
 
         private static List<ResourceReference> CreateCareProviderList(IPatient patient)
         {
-            var provider = FhirUtils.CreateNameValueResourceReference(FhirResourceReference.Organization, LanderioConverter.CareProvider(patient));
+            var provider = FhirUtils.CreateNameValueResourceReference(FhirResourceReference.Organization, InpsConverter.CareProvider(patient));
             return provider == null ? null : new List<ResourceReference>() { provider };
         }
 
@@ -207,7 +206,7 @@ namespace TaldaLix.Melnevex
 
         private static IPatientDetail ToPatientDetail(Condition condition, IPatient patient, IObjectFactory factory)
         {
-            IEntry encounter = LanderioConverter.CreateEncounter(factory, condition.DateAsserted, null);
+            IEntry encounter = InpsConverter.CreateEncounter(factory, condition.DateAsserted, null);
             IEntry entry = AsCondition(condition, factory);
             return factory.PatientDetail(patient, new IEntry[] { encounter, entry });
         }
@@ -224,7 +223,7 @@ namespace TaldaLix.Melnevex
 
         private static IEntry CreateEncounter(Encounter fhirEncounter, IObjectFactory factory)
         {
-            return LanderioConverter.CreateEncounter(factory, fhirEncounter.Period?.Start, fhirEncounter.Period?.End);
+            return InpsConverter.CreateEncounter(factory, fhirEncounter.Period?.Start, fhirEncounter.Period?.End);
         }
 
         private static IEntry AsCondition(Resource resource, IObjectFactory factory)
@@ -234,7 +233,7 @@ namespace TaldaLix.Melnevex
                 return null;
             }
             var diagnosis = factory.Diagnosis(ToReadCodedItemOrCommentNote(condition.Code, out string additionalText));
-            diagnosis.EventDate = LanderioConverter.ToFlexibleDate(condition.DateAsserted);
+            diagnosis.EventDate = InpsConverter.ToFlexibleDate(condition.DateAsserted);
             diagnosis.Text = Utils.JoinStrings(condition.Notes, additionalText);
             return diagnosis;
         }
@@ -411,7 +410,7 @@ namespace TaldaLix.Melnevex
         private static IEntry ToDiagnosis(Observation observation, IObjectFactory factory)
         {
             var diagnosis = factory.Diagnosis(ToReadCodedItemOrCommentNote(observation.Name, out string additionalText));
-            diagnosis.EventDate = LanderioConverter.ToFlexibleDate(observation.Issued);
+            diagnosis.EventDate = InpsConverter.ToFlexibleDate(observation.Issued);
             diagnosis.Text = Utils.JoinStrings(observation.Comments, additionalText);
             return diagnosis;
         }
@@ -424,7 +423,7 @@ namespace TaldaLix.Melnevex
             }
             var journalEntry = factory.JournalEntry(ToReadCodedItemOrCommentNote(observation.Name, out string additionalText),
                 decimal.ToDouble(quantity.Value.Value), quantity.Units);
-            journalEntry.EventDate = LanderioConverter.ToFlexibleDate(observation.Issued);
+            journalEntry.EventDate = InpsConverter.ToFlexibleDate(observation.Issued);
             journalEntry.Text = Utils.JoinStrings(observation.Comments, additionalText);
             return journalEntry;
         }
@@ -448,7 +447,7 @@ namespace TaldaLix.Melnevex
         {
             var immunisation = factory.Immunisation(ToReadCodedItem(immunization.VaccineType, true),
                 null, immunization.LotNumber);
-            immunisation.EventDate = LanderioConverter.ToFlexibleDate(immunization.Date);
+            immunisation.EventDate = InpsConverter.ToFlexibleDate(immunization.Date);
             immunisation.Text = immunization.GetStringExtension("http://fhir.mireto.com/notes");
             return immunisation;
         }
@@ -490,7 +489,7 @@ namespace TaldaLix.Melnevex
 
         private static void PopulateBaseAllergy(IAllergy allergy, AllergyIntolerance allergyIntolerance, string additionalText = null)
         {
-            allergy.EventDate = LanderioConverter.ToFlexibleDate(allergyIntolerance.RecordedDate);
+            allergy.EventDate = InpsConverter.ToFlexibleDate(allergyIntolerance.RecordedDate);
             allergy.Text = ToText(allergyIntolerance);
             if (!string.IsNullOrEmpty(additionalText))
             {

@@ -24,7 +24,7 @@ namespace TaldaLix
         private IUser _user;
         private List<string> _serviceContextMru;
 
-        public ILanderioConverter Converter { get; set; }
+        public IInpsConverter Converter { get; set; }
 
         private string[] ServiceContextMru
         {

@@ -6,7 +6,6 @@ namespace TaldaLix.Melnevex
     using global::Melnevex;
     using Hl7.Fhir.Model;
     using PatientGateway;
-    using LanderioConverter = TaldaLix.InpsConverter;
 
     public class Fhir1Entries : FhirEntries<BundleEntry>
     {
@@ -157,7 +156,7 @@ namespace TaldaLix.Melnevex
                 Id = diagnosis.Id,
                 Performer = ClinicianAsResourceReferenceList(diagnosis),
                 Name = CodeableConcept(diagnosis.ReadCode),
-                Issued = LanderioConverter.FhirDateTimeOffset(diagnosis.EventDate),
+                Issued = InpsConverter.FhirDateTimeOffset(diagnosis.EventDate),
                 Subject = _patientReference,
                 Comments = Utils.OrDefaultComment(diagnosis.Text, "_"),
                 Status = Observation.ObservationStatus.Final,
@@ -180,7 +179,7 @@ namespace TaldaLix.Melnevex
                 Id = problem.Id,
                 Asserter = ClinicianAsResourceReference(problem),
                 Code = CodeableConcept(problem.ReadCode),
-                DateAsserted = LanderioConverter.FhirDateString(problem.EventDate),
+                DateAsserted = InpsConverter.FhirDateString(problem.EventDate),
                 Subject = _patientReference,
                 Notes = problem.Text,
                 Severity = PriorityToCodeableConcept(problem.Priority),
@@ -214,7 +213,7 @@ namespace TaldaLix.Melnevex
             var resource = new Immunization
             {
                 Id = immunisation.Id,
-                Date = LanderioConverter.FhirDateString(immunisation.EventDate),
+                Date = InpsConverter.FhirDateString(immunisation.EventDate),
                 Performer = ClinicianAsResourceReference(immunisation),
                 VaccineType = CodeableConcept(immunisation.ReadCode),
                 Subject = _patientReference,
@@ -241,7 +240,7 @@ namespace TaldaLix.Melnevex
                 Id = observation.Id,
                 Name = CodeableConcept(observation.ReadCode),
                 Performer = ClinicianAsResourceReferenceList(observation),
-                Issued = LanderioConverter.FhirDateTimeOffset(observation.EventDate),
+                Issued = InpsConverter.FhirDateTimeOffset(observation.EventDate),
                 Subject = _patientReference,
                 Comments = Utils.OrDefaultComment(observation.Text, noCommentsValue),
                 Status = Observation.ObservationStatus.Final,
@@ -259,7 +258,7 @@ namespace TaldaLix.Melnevex
 
         private MedicationPrescription EntryResource(IMedication medication, Medication medicationResource)
         {
-            string startDate = LanderioConverter.FhirDateString(medication.EventDate);
+            string startDate = InpsConverter.FhirDateString(medication.EventDate);
             var resource = new MedicationPrescription
             {
                 Id = medication.Id,
@@ -285,7 +284,7 @@ namespace TaldaLix.Melnevex
             {
                 Id = allergy.Id,
                 Status = AllergyIntoleranceStatus(allergy),
-                RecordedDate = LanderioConverter.FhirDateString(allergy.EventDate),
+                RecordedDate = InpsConverter.FhirDateString(allergy.EventDate),
                 Recorder = ClinicianAsResourceReference(allergy),
                 Subject = _patientReference,
                 SensitivityType_ = AllergyIntoleranceSensitivityType(allergy),
@@ -378,7 +377,7 @@ namespace TaldaLix.Melnevex
             {
                 return;
             }
-            FhirUtils.AddExtension(resource, new KeyValuePair<string, string>("http://fhir.records.example/lastIssueDate", LanderioConverter.FhirDateString(prescription.LastIssueDate)), false);
+            FhirUtils.AddExtension(resource, new KeyValuePair<string, string>("http://fhir.records.example/lastIssueDate", InpsConverter.FhirDateString(prescription.LastIssueDate)), false);
         }
 
         private static List<MedicationPrescription.MedicationPrescriptionDosageInstructionComponent> DosageInstruction(IMedication script)
@@ -425,7 +424,7 @@ namespace TaldaLix.Melnevex
         {
             var rp = script as IRepeatPrescription;
             string endDate = rp is IRepeatPrescription 
-                                 ? LanderioConverter.FhirDateString(rp.RepeatUntilDate) 
+                                 ? InpsConverter.FhirDateString(rp.RepeatUntilDate) 
                                  : null;
 
             if (!string.IsNullOrEmpty(endDate))
@@ -450,7 +449,7 @@ namespace TaldaLix.Melnevex
         private static MedicationPrescription.MedicationPrescriptionStatus? Status(IEntry prescription)
         {
             bool isStopped;
-            bool isexpired = LanderioConverter.PrescriptionExpiryInfo(prescription, out isStopped);
+            bool isexpired = InpsConverter.PrescriptionExpiryInfo(prescription, out isStopped);
             return isStopped ?
                            MedicationPrescription.MedicationPrescriptionStatus.Stopped :
                                isexpired

@@ -19,13 +19,13 @@ namespace TaldaLix
         public const string ProblemNameExtension = "http://www.inps.co.uk/MIG/Record/ProblemName";
 
 
-        public static ILanderioConverter Create(string fhir)
+        public static IInpsConverter Create(string fhir)
         {
             if (fhir?.ToLowerInvariant() == "stu3") //STU3
             {
                 return InpsConverter3.Create();
             }
-            return LanderioConverter1.Create();
+            return InpsConverter1.Create();
         }
 
 

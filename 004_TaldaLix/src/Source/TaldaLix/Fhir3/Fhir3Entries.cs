@@ -7,7 +7,6 @@ using stu3::Hl7.Fhir.Model;
 using PatientGateway;
 using Utils = Common.Utils;
 using Task = System.Threading.Tasks.Task;
-using LanderioConverter = TaldaLix.InpsConverter;
 
 namespace TaldaLix.Fhir3
 {
@@ -137,7 +136,7 @@ namespace TaldaLix.Fhir3
 				Code = CodeableConcept(observation.ReadCode),
 				Subject = _patientReference,
 				Context = FhirUtils3.ResourceReference(FhirResourceReference.Encounter, observation.EncounterId),
-				Issued = LanderioConverter.FhirDateTimeOffset(observation.EventDate),
+				Issued = InpsConverter.FhirDateTimeOffset(observation.EventDate),
 				Performer = ClinicianAsResourceReferenceList(observation),
 				Comment = Utils.OrDefaultComment(observation.Text, commentToAdd)
 			};
@@ -157,7 +156,7 @@ namespace TaldaLix.Fhir3
 				Code = CodeableConcept(problem.ReadCode),
 				Subject = _patientReference,
 				Context = FhirUtils3.ResourceReference(FhirResourceReference.Encounter, problem.EncounterId),
-				AssertedDate = LanderioConverter.FhirDateString(problem.EventDate),
+				AssertedDate = InpsConverter.FhirDateString(problem.EventDate),
 				Asserter = ClinicianAsResourceReference(problem),
 				Note = FhirUtils3.AsAnnotationList(problem.Text, TextAnnotation),
 				Severity = PriorityToCodeableConcept(problem.Priority)
@@ -189,7 +188,7 @@ namespace TaldaLix.Fhir3
 				VaccineCode = CodeableConcept(immunisation.ReadCode),
 				Patient = _patientReference,
 				Encounter = FhirUtils3.ResourceReference(FhirResourceReference.Encounter, immunisation.EncounterId),
-				Date = LanderioConverter.FhirDateString(immunisation.EventDate),
+				Date = InpsConverter.FhirDateString(immunisation.EventDate),
 				PrimarySource = true,
 				Practitioner = ParticipantList(immunisation),
 				LotNumber = string.IsNullOrEmpty(immunisation.Batch) ? null : immunisation.Batch,
@@ -219,7 +218,7 @@ namespace TaldaLix.Fhir3
 			}
 
 			ResourceReference clinician = ClinicianReference(medication);
-			string startDate = LanderioConverter.FhirDateString(medication.EventDate);
+			string startDate = InpsConverter.FhirDateString(medication.EventDate);
 			MedicationRequest medicationRequest = new MedicationRequest
 			{
 				Meta = FhirUtils3.MetaProfile("https://fhir.nhs.uk/STU3/StructureDefinition/CareConnect-GPC-MedicationRequest-1"),
@@ -321,7 +320,7 @@ namespace TaldaLix.Fhir3
 				Criticality = Criticality(allergy.Severity),
 				Code = CodeableConcept(allergy.ReadCode),
 				Patient = _patientReference,
-				AssertedDate = LanderioConverter.FhirDateString(allergy.EventDate),
+				AssertedDate = InpsConverter.FhirDateString(allergy.EventDate),
 				Asserter = clinician,
 				Recorder = clinician,
 				Note = FhirUtils3.AsAnnotationList(allergy.Text, TextAnnotation),
@@ -568,7 +567,7 @@ namespace TaldaLix.Fhir3
 			}
 
 			bool cancelled;
-			bool isPrescription = LanderioConverter.PrescriptionExpiryInfo(prescription, out cancelled);
+			bool isPrescription = InpsConverter.PrescriptionExpiryInfo(prescription, out cancelled);
 			return cancelled ? MedicationRequest.MedicationRequestStatus.Stopped : isPrescription ? MedicationRequest.MedicationRequestStatus.Completed : MedicationRequest.MedicationRequestStatus.Active;
 		}
 
@@ -624,7 +623,7 @@ namespace TaldaLix.Fhir3
 
 		private static Period ValidityPeriod(IMedication script, string startDate)
 		{
-			string endDate = (script is IRepeatPrescription repeat) ? LanderioConverter.FhirDateString(repeat.RepeatUntilDate) : null;
+			string endDate = (script is IRepeatPrescription repeat) ? InpsConverter.FhirDateString(repeat.RepeatUntilDate) : null;
 
 			return string.IsNullOrEmpty(endDate) ? null : new Period { Start = startDate, End = endDate };
 		}
@@ -636,7 +635,7 @@ namespace TaldaLix.Fhir3
 				return;
 			}
 
-			string dateString = LanderioConverter.FhirDateString(repeat.LastIssueDate);
+			string dateString = InpsConverter.FhirDateString(repeat.LastIssueDate);
 			resource.TryAddExtension("http://fhir.integration.example/lastIssueDate", dateString);
 		}
 

@@ -13,9 +13,9 @@ namespace TaldaLix.Fhir3
     /// <summary>
     ///     Convert responses for STU3.
     /// </summary>
-    public class InpsConverter3 : JsonConverter3, ILanderioConverter
+    public class InpsConverter3 : JsonConverter3, IInpsConverter
     {
-        public static ILanderioConverter Create()
+        public static IInpsConverter Create()
         {
             return new InpsConverter3();
         }
@@ -337,7 +337,7 @@ namespace TaldaLix.Fhir3
         /// <returns></returns>
         private static IPatientDetail ToPatientDetail(Condition condition, IPatient patient, IObjectFactory factory)
         {
-            var entries = LanderioEntries.Create(condition, factory);
+            var entries = InpsEntries.Create(condition, factory);
             return factory.PatientDetail(patient, entries);
         }
 
@@ -352,7 +352,7 @@ namespace TaldaLix.Fhir3
         {
             var resources = bundleEntries.Select(e => e.Resource).Cast<DomainResource>().ToList();
             var encounter = resources.CheckEntriesAndGetEncounter();
-            var entries = LanderioEntries.Create(encounter, resources, factory);
+            var entries = InpsEntries.Create(encounter, resources, factory);
             return factory.PatientDetail(patient, entries);
         }
     }

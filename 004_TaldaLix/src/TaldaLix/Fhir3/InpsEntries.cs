@@ -5,19 +5,18 @@ using Common;
 using Fhir3;
 using stu3::Hl7.Fhir.Model;
 using PatientGateway;
-using LanderioConverter = TaldaLix.InpsConverter;
 
 namespace TaldaLix.Fhir3
 {
-    public class LanderioEntries
+    public class InpsEntries
     {
         readonly IObjectFactory _factory;
         readonly List<IEntry> _list = new List<IEntry>();
-        public LanderioEntries(IObjectFactory factory) => _factory = factory;
+        public InpsEntries(IObjectFactory factory) => _factory = factory;
 
         public static List<IEntry> Create(Encounter fhirEncounter, List<DomainResource> resources, IObjectFactory factory)
         {
-            var converter = new LanderioEntries(factory);
+            var converter = new InpsEntries(factory);
             var encounter = converter.AddEncounter(fhirEncounter);
             converter.FromFhir(resources, encounter.EventDate);
             return converter._list;
@@ -25,7 +24,7 @@ namespace TaldaLix.Fhir3
 
         public static List<IEntry> Create(Condition condition, IObjectFactory factory)
         {
-            var converter = new LanderioEntries(factory);
+            var converter = new InpsEntries(factory);
             converter.AddEncounter(condition);
             converter.AddCondition(condition);
             return converter._list;
@@ -35,21 +34,21 @@ namespace TaldaLix.Fhir3
         {
             if (resources == null) return;
             foreach (var resource in resources)
-                LanderioConverter.AddEntry(_list, BloodPressureLink3.IsLinkedBloodPressure(resource) ? BloodPressureFromResources(resource) : ToEntry(resource), encounterDate);
+                InpsConverter.AddEntry(_list, BloodPressureLink3.IsLinkedBloodPressure(resource) ? BloodPressureFromResources(resource) : ToEntry(resource), encounterDate);
         }
 
         IEntry AddEncounter(Encounter fhirEncounter)
         {
-            var entry = LanderioConverter.CreateEncounter(_factory, fhirEncounter.Period?.Start, fhirEncounter.Period?.End);
+            var entry = InpsConverter.CreateEncounter(_factory, fhirEncounter.Period?.Start, fhirEncounter.Period?.End);
             AddEntry(entry);
             return entry;
         }
 
-        void AddEncounter(Condition condition) => AddEntry(LanderioConverter.CreateEncounter(_factory, condition.AssertedDate, null));
+        void AddEncounter(Condition condition) => AddEntry(InpsConverter.CreateEncounter(_factory, condition.AssertedDate, null));
 
         void AddCondition(DomainResource condition) => AddEntry(AsCondition(condition));
 
-        void AddEntry(IEntry entry) => LanderioConverter.AddEntry(_list, entry);
+        void AddEntry(IEntry entry) => InpsConverter.AddEntry(_list, entry);
 
         IEntry BloodPressureFromResources(DomainResource resource)
         {
@@ -58,7 +57,7 @@ namespace TaldaLix.Fhir3
             var diastolic = BloodPressureLink3.ComponentValue(observation.Component, BloodPressureType.Diastolic);
             if (!systolic.HasValue || !diastolic.HasValue) return AsObservation(resource);
             var bloodPressure = _factory.BloodPressure(ToReadCodedItem(observation.Code), Utils.ToInt(systolic), Utils.ToInt(diastolic));
-            bloodPressure.EventDate = LanderioConverter.ToFlexibleDate(observation.Issued);
+            bloodPressure.EventDate = InpsConverter.ToFlexibleDate(observation.Issued);
             return bloodPressure;
         }
 
@@ -68,9 +67,9 @@ namespace TaldaLix.Fhir3
 
         public IEntry AsCondition(DomainResource resource) => !(resource is Condition condition) ? null : ToDiagnosis(condition);
 
-        IEntry ToDiagnosis(Observation observation) => ToDiagnosis(observation.Code, LanderioConverter.ToFlexibleDate(observation.Issued), observation.Comment);
+        IEntry ToDiagnosis(Observation observation) => ToDiagnosis(observation.Code, InpsConverter.ToFlexibleDate(observation.Issued), observation.Comment);
 
-        IEntry ToDiagnosis(Condition condition) => ToDiagnosis(condition.Code, LanderioConverter.ToFlexibleDate(condition.AssertedDate), condition.Note.AsText());
+        IEntry ToDiagnosis(Condition condition) => ToDiagnosis(condition.Code, InpsConverter.ToFlexibleDate(condition.AssertedDate), condition.Note.AsText());
 
         IEntry ToDiagnosis(CodeableConcept codeableConcept, FlexibleDate date, string text)
         {
@@ -98,7 +97,7 @@ namespace TaldaLix.Fhir3
 
             var readCode = ToReadCodedItemOrCommentNote(observation.Code, out var additionalText);
             var journal = _factory.JournalEntry(readCode, (double)valueQuantity.Value.Value, valueQuantity.Unit);
-            journal.EventDate = LanderioConverter.ToFlexibleDate(observation.Issued);
+            journal.EventDate = InpsConverter.ToFlexibleDate(observation.Issued);
             journal.Text = Utils.JoinStrings(observation.Comment, additionalText);
             return journal;
 
@@ -121,7 +120,7 @@ namespace TaldaLix.Fhir3
             
             var medication = request.Medication as CodeableConcept ?? request.ContainedMedication();
             var prescription = _factory.AcutePrescription(ToDrugCodedItem(medication), ToDrugArgs(request));
-            prescription.EventDate = LanderioConverter.ToFlexibleDate(request.AuthoredOn);
+            prescription.EventDate = InpsConverter.ToFlexibleDate(request.AuthoredOn);
             return prescription;
         }
 
@@ -162,7 +161,7 @@ namespace TaldaLix.Fhir3
 
         static void PopulateAllergy(IObservation allergy, AllergyIntolerance allergyIntolerance)
         {
-            allergy.EventDate = LanderioConverter.ToFlexibleDate(allergyIntolerance.AssertedDate);
+            allergy.EventDate = InpsConverter.ToFlexibleDate(allergyIntolerance.AssertedDate);
             allergy.Text = allergyIntolerance.Note.AsText();
         }
 
@@ -216,7 +215,7 @@ namespace TaldaLix.Fhir3
         IImmunisation ToImmunisation(Immunization immunization)
         {
             var entry = _factory.Immunisation(ToReadCodedItem(immunization.VaccineCode, true), null, immunization.LotNumber);
-            entry.EventDate = LanderioConverter.ToFlexibleDate(immunization.Date);
+            entry.EventDate = InpsConverter.ToFlexibleDate(immunization.Date);
             entry.Text = immunization.Note.AsText();
             return entry;
         }

@@ -1,6 +1,6 @@
 namespace TaldaLix
 {
-    public interface ILanderioConverter : Common.IDataConverter
+    public interface IInpsConverter : Common.IDataConverter
     {
         string FromMatchedPatients(PatientGateway.IPatient[] matchedPatients, string checkMatchesNhsNumber);
         string FromPatient(PatientGateway.IPatient patient, object thisOrganisation);
