@@ -6,7 +6,7 @@ using Hl7.Fhir.Model;
 namespace Fhir3
 {
     /// <summary>
-    /// FHIR STU3 twin of Melnevex.BloodPressureLink: an STU3 blood pressure is one observation holding
+    /// FHIR STU3 twin of Fhir1.BloodPressureLink: an STU3 blood pressure is one observation holding
     /// its systolic and diastolic readings as components.
     /// </summary>
     public class BloodPressureLink3 : BloodPressureLinkBase<Observation>

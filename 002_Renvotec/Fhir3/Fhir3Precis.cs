@@ -9,7 +9,7 @@ using Hl7.Fhir.Model;
 namespace Fhir3
 {
     /// <summary>
-    /// FHIR STU3 twin of Melnevex.Fhir1Precis: turns a consultation bundle into a text comment note ($astext)
+    /// FHIR STU3 twin of Fhir1.Fhir1Precis: turns a consultation bundle into a text comment note ($astext)
     /// or a PDF document ($aspdf).
     /// </summary>
     public static class Fhir3Precis

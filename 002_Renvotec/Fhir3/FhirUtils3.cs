@@ -8,7 +8,7 @@ using Hl7.Fhir.Serialization;
 namespace Fhir3
 {
     /// <summary>
-    /// FHIR STU3 twin of Melnevex.FhirUtils: builds and reads STU3 resources for the adapters.
+    /// FHIR STU3 twin of Fhir1.FhirUtils: builds and reads STU3 resources for the adapters.
     /// </summary>
     public static class FhirUtils3
     {

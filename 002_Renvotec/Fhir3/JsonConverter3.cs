@@ -5,7 +5,7 @@ using Hl7.Fhir.Model;
 namespace Fhir3
 {
     /// <summary>
-    /// FHIR STU3 twin of Melnevex.JsonConverter1.
+    /// FHIR STU3 twin of Fhir1.JsonConverter1.
     /// </summary>
     public class JsonConverter3 : IDataConverter
     {

@@ -8,7 +8,7 @@ using Hl7.Fhir.Serialization;
 using Binary = Hl7.Fhir.Model.Binary;
 using FhirString = Hl7.Fhir.Model.FhirString;
 
-namespace Melnevex
+namespace Fhir1
 {
     public static class Fhir1Precis
     {

@@ -3,9 +3,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-namespace TaldaLix.Melnevex
+namespace TaldaLix.Fhir1
 {
-    using global::Melnevex;
+    using global::Fhir1;
     using Hl7.Fhir.Model;
     using PatientGateway;
 

@@ -5,7 +5,7 @@ using AdditionalFhirResources;
 using Common;
 using Hl7.Fhir.Model;
 
-namespace Melnevex
+namespace Fhir1
 {
     public static class FhirUtils
     {

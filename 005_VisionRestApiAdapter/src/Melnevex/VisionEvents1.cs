@@ -1,11 +1,11 @@
 using Common;
-using Melnevex;
+using Fhir1;
 using Hl7.Fhir.Model;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 
-namespace VisionRestApiAdapter.Melnevex
+namespace VisionRestApiAdapter.Fhir1
 {
     public class VisionEvents1 : VisionEvents
     {

@@ -1,7 +1,7 @@
 namespace VisionRestApiAdapter
 {
     using Common;
-    using Melnevex;
+    using Fhir1;
     using Fhir3;
 
     public class VisionConverter

@@ -5,7 +5,7 @@ using System.Text;
 using Common;
 using Hl7.Fhir.Model;
 using Hl7.Fhir.Serialization;
-using Melnevex;
+using Fhir1;
 using Newtonsoft.Json.Linq;
 using Xunit;
 

@@ -3,7 +3,7 @@ using System.Linq;
 using Common;
 using Hl7.Fhir.Model;
 
-namespace Melnevex
+namespace Fhir1
 {
     public abstract class BloodPressureLink : BloodPressureLinkBase<ResourceEntry>
     {

@@ -2,7 +2,7 @@ using System;
 using Common;
 using Hl7.Fhir.Model;
 
-namespace Melnevex
+namespace Fhir1
 {
     public class BloodPressureLinkByGroup : BloodPressureLink
     {

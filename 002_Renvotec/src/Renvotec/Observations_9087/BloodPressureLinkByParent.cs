@@ -4,7 +4,7 @@ using System.Linq;
 using Common;
 using Hl7.Fhir.Model;
 
-namespace Melnevex
+namespace Fhir1
 {
     public class BloodPressureLinkByParent : BloodPressureLink
     {

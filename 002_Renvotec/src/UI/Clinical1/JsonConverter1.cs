@@ -4,7 +4,7 @@ using Common;
 using Hl7.Fhir.Model;
 using Hl7.Fhir.Serialization;
 
-namespace Melnevex
+namespace Fhir1
 {
     public class JsonConverter1 : IDataConverter
     {

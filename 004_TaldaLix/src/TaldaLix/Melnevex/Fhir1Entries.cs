@@ -1,9 +1,9 @@
-namespace TaldaLix.Melnevex
+namespace TaldaLix.Fhir1
 {
     using System;
     using System.Collections.Generic;
     using Common;
-    using global::Melnevex;
+    using global::Fhir1;
     using Hl7.Fhir.Model;
     using PatientGateway;
 

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Common;
-using TaldaLix.Melnevex;
+using TaldaLix.Fhir1;
 using TaldaLix.Fhir3;
 using PatientGateway;
 

@@ -5,9 +5,9 @@ using System.Linq;
 using Common;
 using Hl7.Fhir.Serialization;
 
-namespace VisionRestApiAdapter.Melnevex
+namespace VisionRestApiAdapter.Fhir1
 {
-    public class VisionConverter1 : global::Melnevex.JsonConverter1, IVisionConverter, IDataConverter
+    public class VisionConverter1 : global::Fhir1.JsonConverter1, IVisionConverter, IDataConverter
     {
         public static IVisionConverter Create()
         {
@@ -65,13 +65,13 @@ namespace VisionRestApiAdapter.Melnevex
 
         public VisionWrite FromFhir(string fhir, PatientDemographics patient, string operation)
         {
-            var bundle = global::Melnevex.Fhir1Precis.ApplyOperation(fhir, operation);
+            var bundle = global::Fhir1.Fhir1Precis.ApplyOperation(fhir, operation);
             if (bundle.Entries.IsNullOrEmpty())
             {
                 return null;
             }
 
-            var condition = global::Melnevex.FhirUtils.GetSingleCondition(bundle);
+            var condition = global::Fhir1.FhirUtils.GetSingleCondition(bundle);
             return condition == null
                 ? VisionEvents1.ToVisionData(bundle.Entries, patient)
                 : VisionEvents1.ToVisionData(condition, patient);
@@ -89,7 +89,7 @@ namespace VisionRestApiAdapter.Melnevex
             foreach (var practitioner in practitionerResources)
             {
                 bundle.Entries.Add(
-                    global::Melnevex.FhirUtils.CreateResourceEntry(global::Melnevex.FhirUtils.ToPractitioner(practitioner), null));
+                    global::Fhir1.FhirUtils.CreateResourceEntry(global::Fhir1.FhirUtils.ToPractitioner(practitioner), null));
             }
         }
 
@@ -104,7 +104,7 @@ namespace VisionRestApiAdapter.Melnevex
             foreach (var patient in nonNullPatients)
             {
                 bundle.Entries.Add(
-                    global::Melnevex.FhirUtils.CreateResourceEntry(ToFhir(patient, thisOrganisation), null));
+                    global::Fhir1.FhirUtils.CreateResourceEntry(ToFhir(patient, thisOrganisation), null));
             }
 
             return bundle;
@@ -119,7 +119,7 @@ namespace VisionRestApiAdapter.Melnevex
             fhirPatient.Gender = ToFhirGender(patient.sex?.display);
             fhirPatient.BirthDate = patient.dob;
             fhirPatient.Address = ToFhirAddress(patient.postcode);
-            fhirPatient.ManagingOrganization = global::Melnevex.FhirUtils.OrganisationReference(thisOrganisation);
+            fhirPatient.ManagingOrganization = global::Fhir1.FhirUtils.OrganisationReference(thisOrganisation);
             return fhirPatient;
         }
 
@@ -132,7 +132,7 @@ namespace VisionRestApiAdapter.Melnevex
 
         private static Identifier ConvertIdentifer(VisionIdentifier visionIdentifier)
         {
-            return global::Melnevex.FhirUtils.CreateIdentifier(visionIdentifier.system, visionIdentifier.value, null);
+            return global::Fhir1.FhirUtils.CreateIdentifier(visionIdentifier.system, visionIdentifier.value, null);
         }
 
         private static List<HumanName> ToFhirName(PatientSearchResult patient)
@@ -141,7 +141,7 @@ namespace VisionRestApiAdapter.Melnevex
                 ? null
                 : new List<HumanName>
                 {
-                    global::Melnevex.FhirUtils.CreateHumanName(patient.title, patient.forename, patient.surname)
+                    global::Fhir1.FhirUtils.CreateHumanName(patient.title, patient.forename, patient.surname)
                 };
         }
 
@@ -153,7 +153,7 @@ namespace VisionRestApiAdapter.Melnevex
                 {
                     Coding = new List<Coding>
                     {
-                        global::Melnevex.FhirUtils.CreateGender(sex)
+                        global::Fhir1.FhirUtils.CreateGender(sex)
                     }
                 };
         }
@@ -183,12 +183,12 @@ namespace VisionRestApiAdapter.Melnevex
             };
 
             bundle.Entries.Add(
-                global::Melnevex.FhirUtils.CreateResourceEntry(ToFhir(patient, thisOrganization), null));
+                global::Fhir1.FhirUtils.CreateResourceEntry(ToFhir(patient, thisOrganization), null));
 
             if (thisOrganization != null)
             {
                 bundle.Entries.Add(
-                    global::Melnevex.FhirUtils.CreateResourceEntry(thisOrganization, null));
+                    global::Fhir1.FhirUtils.CreateResourceEntry(thisOrganization, null));
             }
 
             return bundle;
@@ -204,14 +204,14 @@ namespace VisionRestApiAdapter.Melnevex
             fhirPatient.BirthDate = patient.dob;
             fhirPatient.Telecom = ToFhirTelecom(patient.phone_numbers);
             fhirPatient.CareProvider = ToFhirCareProvider(patient.Gp());
-            fhirPatient.ManagingOrganization = global::Melnevex.FhirUtils.OrganisationReference(thisOrganisation);
+            fhirPatient.ManagingOrganization = global::Fhir1.FhirUtils.OrganisationReference(thisOrganisation);
             return fhirPatient;
         }
 
         private static List<Identifier> ToFhirIdentifiers(string nhs, string chi)
         {
             var identifiers = new List<Identifier>();
-            var nhsIdentifier = global::Melnevex.FhirUtils.CreateIdentifier("https://fhir.nhs.uk/Id/nhs-number", nhs, "NHS");
+            var nhsIdentifier = global::Fhir1.FhirUtils.CreateIdentifier("https://fhir.nhs.uk/Id/nhs-number", nhs, "NHS");
             if (nhsIdentifier != null)
             {
                 identifiers.Add(nhsIdentifier);
@@ -219,7 +219,7 @@ namespace VisionRestApiAdapter.Melnevex
 
             const string CHI_SYSTEM = "https://www.datadictionary.nhs.uk/data_dictionary/attributes/c/com/"
                 + "community_health_index_number_de.asp";
-            var chiIdentifier = global::Melnevex.FhirUtils.CreateIdentifier(CHI_SYSTEM, chi, "CHI");
+            var chiIdentifier = global::Fhir1.FhirUtils.CreateIdentifier(CHI_SYSTEM, chi, "CHI");
             if (chiIdentifier != null)
             {
                 identifiers.Add(chiIdentifier);
@@ -234,7 +234,7 @@ namespace VisionRestApiAdapter.Melnevex
                 ? null
                 : new List<HumanName>
                 {
-                    global::Melnevex.FhirUtils.CreateHumanName(patient.title, patient.CombinedForenames(), patient.surname)
+                    global::Fhir1.FhirUtils.CreateHumanName(patient.title, patient.CombinedForenames(), patient.surname)
                 };
         }
 
@@ -252,16 +252,16 @@ namespace VisionRestApiAdapter.Melnevex
                 switch (phone._type)
                 {
                     case "W":
-                        global::Melnevex.FhirUtils.AddPhone(contacts, phone.number, Contact.ContactUse.Work);
+                        global::Fhir1.FhirUtils.AddPhone(contacts, phone.number, Contact.ContactUse.Work);
                         break;
                     case "H":
-                        global::Melnevex.FhirUtils.AddPhone(contacts, phone.number, Contact.ContactUse.Home);
+                        global::Fhir1.FhirUtils.AddPhone(contacts, phone.number, Contact.ContactUse.Home);
                         break;
                     case "M":
-                        global::Melnevex.FhirUtils.AddPhone(contacts, phone.number, Contact.ContactUse.Mobile);
+                        global::Fhir1.FhirUtils.AddPhone(contacts, phone.number, Contact.ContactUse.Mobile);
                         break;
                     case "E":
-                        global::Melnevex.FhirUtils.AddEmail(contacts, phone.number);
+                        global::Fhir1.FhirUtils.AddEmail(contacts, phone.number);
                         break;
                     default:
                         continue;
@@ -277,7 +277,7 @@ namespace VisionRestApiAdapter.Melnevex
                 ? null
                 : new List<ResourceReference>
                 {
-                    global::Melnevex.FhirUtils.CreateNameValueResourceReference(FhirResourceReference.Practitioner, gp)
+                    global::Fhir1.FhirUtils.CreateNameValueResourceReference(FhirResourceReference.Practitioner, gp)
                 };
         }
     }

@@ -1,15 +1,15 @@
 using Common;
-using Melnevex;
+using Fhir1;
 using Hl7.Fhir.Model;
 using System.Collections.Generic;
 using System.Linq;
-using static Melnevex.BloodPressureLink;
-using static Melnevex.FhirUtils;
+using static Fhir1.BloodPressureLink;
+using static Fhir1.FhirUtils;
 using static Common.DateUtils;
 using static Common.Utils;
 using System;
 
-namespace VisionRestApiAdapter.Melnevex
+namespace VisionRestApiAdapter.Fhir1
 {
     public class Fhir1Entries : FhirEntries<BundleEntry>
     {
