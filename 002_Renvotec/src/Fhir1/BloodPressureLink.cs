@@ -41,19 +41,19 @@ namespace Fhir1
 
         private static BloodPressureType GetBloodPressureTypeFromCode(Coding coding)
         {
-            if (coding.MatchesCode("READ2", "2469.") ||
-                coding.MatchesCode("CTV3", "2469.") ||
-                coding.MatchesCode("SNOMED", "163030003"))
+            if (coding.MatchesCode("READ2", ReadCodeSystolic) ||
+                coding.MatchesCode("CTV3", Ctv3CodeSystolic) ||
+                coding.MatchesCode("SNOMED", SnomedCodeSystolic))
                 return BloodPressureType.Systolic;
 
-            if (coding.MatchesCode("READ2", "246A.") ||
-                coding.MatchesCode("CTV3", "246A.") ||
-                coding.MatchesCode("SNOMED", "163031004"))
+            if (coding.MatchesCode("READ2", ReadCodeDiastolic) ||
+                coding.MatchesCode("CTV3", Ctv3CodeDiastolic) ||
+                coding.MatchesCode("SNOMED", SnomedCodeDiastolic))
                 return BloodPressureType.Diastolic;
 
-            if (coding.StartsWithCode("READ2", "246") ||
-                coding.StartsWithCode("CTV3", "246") ||
-                coding.MatchesCode("SNOMED", "163020007"))
+            if (coding.StartsWithCode("READ2", ReadCodeBpReading) ||
+                coding.StartsWithCode("CTV3", Ctv3CodeBpReading) ||
+                coding.MatchesCode("SNOMED", SnomedCodeBpReading))
                 return BloodPressureType.Link;
 
             return BloodPressureType.None;
@@ -79,7 +79,7 @@ namespace Fhir1
             if (codeableConcept == null)
             {
                 codeableConcept = FhirUtils.CreateCodeableConcept("READ2", "246..", "O/E - blood pressure reading",
-                                                                 "SNOMED", "163020007");   
+                                                                 "SNOMED", SnomedCodeBpReading);   
             }
 
             var observable = new Observation

@@ -162,7 +162,7 @@ namespace Fhir1
 
             var entries = bundle.Entries.Cast<ResourceEntry>().ToList();
             Encounter encounter = entries.CheckEntriesAndGetEncounter();
-            precisData.EncounterDate = encounter.Period.ToDateOrDateTimeString("dd/MM/yyyy");
+            precisData.EncounterDate = encounter.Period.ToDateOrDateTimeString(DateUtils.DefaultDateFormat);
             if (string.IsNullOrEmpty(precisData.EncounterDate))
             {
                 precisData.EncounterDate = DateUtils.ToDefaultDateString(FhirSystemTime.Now().DateTime);

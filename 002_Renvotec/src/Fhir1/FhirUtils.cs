@@ -208,11 +208,11 @@ namespace Fhir1
 
         public static ResourceReferenceExtended OrganisationReference(this List<Identifier> identifiers, string id, string name)
         {
-            string value = (GetValue(identifiers, "http://fhir.nhs.net/Id/ods-organization-code") ?? GetValue(identifiers, "http://www.datadictionary.nhs.uk/data_dictionary/attributes/o/org/organisation_code_de.asp"));
+            string value = (GetValue(identifiers, Utils.AltOrgIdentifierScheme) ?? GetValue(identifiers, "http://www.datadictionary.nhs.uk/data_dictionary/attributes/o/org/organisation_code_de.asp"));
             return new ResourceReferenceExtended
                    {
                        Reference = string.Format("{0}/{1}", FhirResourceReference.Organization, id),
-                       Identifier = CreateIdentifier("http://fhir.nhs.net/Id/ods-organization-code", value, null),
+                       Identifier = CreateIdentifier(Utils.AltOrgIdentifierScheme, value, null),
                        Display = name
                    };
         }
@@ -481,7 +481,7 @@ namespace Fhir1
 
         public static string GetSnomedDescriptionId(this Coding coding)
         {
-            var extension = GetExtension((IExtendable)coding, "https://fhir.nhs.uk/STU3/StructureDefinition/Extension-coding-sctdescid");
+            var extension = GetExtension((IExtendable)coding, CodeScheme.SnomedDescriptionIdExtension);
             return (extension?.GetIdExtension("descriptionId")) ?? coding.GetIdExtension(CodeScheme.SnomedDescriptionIdExtensionUrls);
         }
 
@@ -857,7 +857,7 @@ namespace Fhir1
 
         public static ResourceReference FindActor(this List<AppointmentParticipantComponent> participants, string participantRole)
         {
-            return participants?.Where(appointmentParticipantComponent => appointmentParticipantComponent.Type.HasCode("http://hl7.org/fhir/v3/ParticipationType", participantRole))
+            return participants?.Where(appointmentParticipantComponent => appointmentParticipantComponent.Type.HasCode(Utils.ParticipationTypeScheme, participantRole))
                                .Select(appointmentParticipantComponent => appointmentParticipantComponent.Actor)
                                .FirstOrDefault();
         }
@@ -933,7 +933,7 @@ namespace Fhir1
         {
             if (extendable != null)
             {
-                extendable.AddExtension("http://hl7.org/fhir/StructureDefinition/encounter-associatedEncounter", CreateNameValueResourceReference(FhirResourceReference.Encounter, encounterId));
+                extendable.AddExtension(Utils.AssociatedEncounterExtension, CreateNameValueResourceReference(FhirResourceReference.Encounter, encounterId));
             }
         }
 

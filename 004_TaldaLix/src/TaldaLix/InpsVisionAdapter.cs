@@ -53,7 +53,7 @@ namespace TaldaLix
             InitialiseAdapter(migGatewayService);
             MireToModel.RegisterAdditionalTypesWithFhirSerializer();
             LoadServiceContextMru();
-            Utils.AsCinicalSystemProfile(Assembly.GetExecutingAssembly().GetName(), "Inps");
+            Utils.AsCinicalSystemProfile(Assembly.GetExecutingAssembly().GetName(), InpsConverter.ProfileName);
         }
 
         public event LoginDetails RequestLoginDetails;

@@ -79,7 +79,7 @@ namespace VisionRestApiAdapter
 
         public static VisionIdentifier CreateNhsIdentifier(string nhsNumber)
         {
-            return VisionIdentifier.Create("http://fhir.nhs.net/Id/nhs-number", nhsNumber);
+            return VisionIdentifier.Create(Utils.AltPatientIdentifierScheme, nhsNumber);
         }
     }
     #endregion
@@ -371,7 +371,7 @@ public class VisionOrganisation : VisionBase
 
     public bool IsOrgCode(string orgCode)
     {
-        return GetIdentifier("http://fhir.nhs.net/Id/ods-organization-code") == orgCode;
+        return GetIdentifier(Utils.AltOrgIdentifierScheme) == orgCode;
     }
 
     public static VisionOrganisation Create(string code, string name)
@@ -379,7 +379,7 @@ public class VisionOrganisation : VisionBase
         return new VisionOrganisation()
         {
             id = code,
-            identifiers = new[] { VisionIdentifier.Create("http://fhir.nhs.net/Id/ods-organization-code", code) },
+            identifiers = new[] { VisionIdentifier.Create(Utils.AltOrgIdentifierScheme, code) },
             name = name
         };
     }

@@ -19,8 +19,8 @@ namespace VisionRestApiAdapter
             description = name,
             version = version,
             fqdn = "https://api.chs-developers.co.uk",
-            basePath = $"mock-api",
-            invocationType = "aws-standard"
+            basePath = "mock-api",
+            invocationType = VisionServices.InvocationAws
         };
 
         public Vision(IRestApi visionApi) : base(visionApi) => _deviceId = GetMachineName();
@@ -61,7 +61,7 @@ namespace VisionRestApiAdapter
 
         private void Login(SessionRequest body)
         {
-            var url = SetService("679fd1d2-c84a-4f85-8540-bbc519461d1f");
+            var url = SetService(VisionServices.Login);
             var response = Post<SessionResponse>(url, body);
             _connectToken = response.token;
         }
@@ -71,7 +71,7 @@ namespace VisionRestApiAdapter
             try
             {
                 if (_connectToken == null || VisionServices.Count == 0) { return; }
-                var url = SetService("cbcf2293-b7fe-4e4d-8f76-219ca09ce326");
+                var url = SetService(VisionServices.Logout);
                 Delete(url);
             }
             finally
@@ -82,25 +82,25 @@ namespace VisionRestApiAdapter
 
         public PatientSearchResults SearchPatient(PatientSearchBody body)
         {
-            var url = SetService("8d77e294-54a2-401d-85c2-fd497fc6a5c3");
+            var url = SetService(VisionServices.PatientSearch);
             return Post<PatientSearchResults>(url, body);
         }
 
         public PatientDemographics PatientDemographics(string patientId)
         {
-            var url = SetService("80080543-f3f6-409e-ac8a-f6e2a371ea9e", patientId);
+            var url = SetService(VisionServices.PatientDemographics, patientId);
             return Get<PatientDetailsResponse>(url)?.patient_details?.patient;
         }
 
         public Staff[] SearchStaff(StaffSearchBody body)
         {
-            var url = SetService("fbc09a16-4da3-41af-afdd-7e3efda82004");
+            var url = SetService(VisionServices.StaffSearch);
             return Post<StaffSearchResults>(url, body)?.staff;
         }
 
         public CareRecord ReadCareRecord(GetPatientRecordBody body)
         {
-            var url = SetService("a6d5c018-6a2d-485c-90fc-270db89800d3");
+            var url = SetService(VisionServices.CareRecordRead);
             return Post<CareRecord>(url, body);
         }
 
@@ -120,14 +120,14 @@ namespace VisionRestApiAdapter
         private void WriteCareRecord(CareRecordWrite<CareRecordItem> data)
         {
             if (data == null) { return;}
-            var url = SetService("b7cda876-d0d8-4ba0-b068-ae4aa5ec875a");
+            var url = SetService(VisionServices.CareRecordPatch);
             Patch(url, data);
         }
 
         private void WriteCareRecord(CareRecordWrite<AttachmentItem> data)
         {
             if (data == null) { return; }
-            var url = SetService("83c388bd-6ce0-4e20-bcaf-c3eb3e4bfd34");
+            var url = SetService(VisionServices.AttachmentsPatch);
             Patch(url, data);
         }
 
@@ -155,12 +155,12 @@ namespace VisionRestApiAdapter
         {
             services = new[]
                 {
-                    MakeApiService("8d77e294-54a2-401d-85c2-fd497fc6a5c3", "Search Patient", "2"), 
-                    MakeApiService("80080543-f3f6-409e-ac8a-f6e2a371ea9e", "Get Patient"), 
-                    MakeApiService("fbc09a16-4da3-41af-afdd-7e3efda82004", "Search Staff"), 
-                    MakeApiService("a6d5c018-6a2d-485c-90fc-270db89800d3", "Get Care Record"), 
-                    MakeApiService("b7cda876-d0d8-4ba0-b068-ae4aa5ec875a", "Write Care Record", "2"), 
-                    MakeApiService("83c388bd-6ce0-4e20-bcaf-c3eb3e4bfd34", "Write Attachments"), 
+                    MakeApiService(VisionServices.PatientSearch, "Search Patient", "2"), 
+                    MakeApiService(VisionServices.PatientDemographics, "Get Patient"), 
+                    MakeApiService(VisionServices.StaffSearch, "Search Staff"), 
+                    MakeApiService(VisionServices.CareRecordRead, "Get Care Record"), 
+                    MakeApiService(VisionServices.CareRecordPatch, "Write Care Record", "2"), 
+                    MakeApiService(VisionServices.AttachmentsPatch, "Write Attachments"), 
                 }
         };
     }

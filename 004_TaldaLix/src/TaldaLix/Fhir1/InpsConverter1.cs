@@ -162,7 +162,7 @@ namespace TaldaLix.Fhir1
         private static List<Identifier> FhirIdentifiers(IPatient patient)
         {
             List<Identifier> ids = new List<Identifier>();
-            Identifier id = FhirUtils.CreateIdentifier("http://www.datadictionary.nhs.uk/data_dictionary/attributes/n/nhs/nhs_number_de.asp", patient.NhsNumber, "NHS");
+            Identifier id = FhirUtils.CreateIdentifier(Utils.OldNhsIdentifierScheme, patient.NhsNumber, "NHS");
             if (id != null)
             {
                 ids.Add(id);
@@ -634,7 +634,7 @@ namespace TaldaLix.Fhir1
                     new AdditionalFhirResources.AppointmentParticipantComponent()
                     {
                         Type = new List<CodeableConcept>() {
-                            FhirUtils.CreateCodeableConcept("http://hl7.org/fhir/v3/ParticipationType", "ATND", "attender", UriKind.Absolute)
+                            FhirUtils.CreateCodeableConcept(Utils.ParticipationTypeScheme, "ATND", "attender", UriKind.Absolute)
                         },
                         Actor = FhirUtils.CreateNameValueResourceReference(FhirResourceReference.Patient, patient.NhsNumber, patient.FullName)
                     }

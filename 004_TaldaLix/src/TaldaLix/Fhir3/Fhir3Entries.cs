@@ -130,7 +130,7 @@ namespace TaldaLix.Fhir3
 
 			Observation observationResource = new Observation
 			{
-				Meta = FhirUtils3.MetaProfile("https://fhir.nhs.uk/STU3/StructureDefinition/CareConnect-GPC-Observation-1"),
+				Meta = FhirUtils3.MetaProfile(Utils.CareConnectGpcObservation),
 				Id = observation.Id,
 				Status = ObservationStatus.Final,
 				Code = CodeableConcept(observation.ReadCode),
@@ -150,7 +150,7 @@ namespace TaldaLix.Fhir3
 		{
 			Condition condition = new Condition
 			{
-				Meta = FhirUtils3.MetaProfile("https://fhir.nhs.uk/STU3/StructureDefinition/CareConnect-GPC-Condition-1"),
+				Meta = FhirUtils3.MetaProfile(Utils.CareConnectGpcCondition),
 				Id = problem.Id,
 				ClinicalStatus = ConditionStatus(problem),
 				Code = CodeableConcept(problem.ReadCode),
@@ -181,7 +181,7 @@ namespace TaldaLix.Fhir3
 		{
 			return new Immunization
 			{
-				Meta = FhirUtils3.MetaProfile("https://fhir.nhs.uk/STU3/StructureDefinition/CareConnect-GPC-Immunization-1"),
+				Meta = FhirUtils3.MetaProfile(Utils.CareConnectGpcImmunization),
 				Id = immunisation.Id,
 				Status = Immunization.ImmunizationStatusCodes.Completed,
 				NotGiven = false,
@@ -221,7 +221,7 @@ namespace TaldaLix.Fhir3
 			string startDate = InpsConverter.FhirDateString(medication.EventDate);
 			MedicationRequest medicationRequest = new MedicationRequest
 			{
-				Meta = FhirUtils3.MetaProfile("https://fhir.nhs.uk/STU3/StructureDefinition/CareConnect-GPC-MedicationRequest-1"),
+				Meta = FhirUtils3.MetaProfile(Utils.CareConnectGpcMedicationRequest),
 				Id = medication.Id,
 				Status = Status(medication),
 				Intent = Intent(medication),

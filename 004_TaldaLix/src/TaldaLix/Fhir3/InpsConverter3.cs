@@ -32,7 +32,7 @@ namespace TaldaLix.Fhir3
         /// <returns>Json FHIR bundle of matched patient resources</returns>
         public string FromMatchedPatients(IPatient[] matchedPatients, string checkMatchesNhsNumber)
         {
-            var bundle = FhirUtils3.EmptyBundle("Inps");
+            var bundle = FhirUtils3.EmptyBundle(InpsConverter.ProfileName);
             foreach (var patient in matchedPatients.Where(p => p.NhsNumber.MatchesNhsNumber(checkMatchesNhsNumber)))
             {
                 bundle.AddResourceEntry(PatientToFhir3(patient, null));
@@ -49,7 +49,7 @@ namespace TaldaLix.Fhir3
         /// <returns>Json FHIR bundle of patient resource</returns>
         public string FromPatient(IPatient patient, object organisation)
         {
-            var bundle = FhirUtils3.EmptyBundle("Inps");
+            var bundle = FhirUtils3.EmptyBundle(InpsConverter.ProfileName);
             if (patient == null)
             {
                 return FhirUtils3.ToJson(bundle);
@@ -73,7 +73,7 @@ namespace TaldaLix.Fhir3
         /// <returns>Json FHIR bundle of patient resource and reasonable set of child detail resources</returns>
         public string FromMedicalRecord(IPatientDetail patientDetail, object organisation)
         {
-            var bundle = FhirUtils3.EmptyBundle("Inps");
+            var bundle = FhirUtils3.EmptyBundle(InpsConverter.ProfileName);
             if (patientDetail == null)
             {
                 return FhirUtils3.ToJson(bundle);
@@ -124,7 +124,7 @@ namespace TaldaLix.Fhir3
         /// <returns>Fhir ConnectDateTime Bundle of [Schedule]</returns>
         public string ToFhirSchedule(IAppointment[] appointments, string user, string date)
         {
-            var bundle = FhirUtils3.EmptyBundle("Inps");
+            var bundle = FhirUtils3.EmptyBundle(InpsConverter.ProfileName);
             if (appointments == null || appointments.Length == 0)
             {
                 return FhirUtils3.ToJson(bundle);
@@ -138,7 +138,7 @@ namespace TaldaLix.Fhir3
             var schedule = new Schedule
             {
                 Id = sessionId,
-                Identifier = FhirUtils3.CreateBasicIdentifierList("http://www.inps.co.uk/MIG/AppointmentSession/Id", sessionId),
+                Identifier = FhirUtils3.CreateBasicIdentifierList(InpsConverter.SessionIdentifierScheme, sessionId),
                 Actor = FhirUtils3.SimpleResourceReferenceAsList(user),
                 PlanningHorizon = CreatePeriod(start, end)
             };
@@ -155,7 +155,7 @@ namespace TaldaLix.Fhir3
         /// <returns>Fhir ConnectDateTime Bundle of [Appointment]</returns>
         public string ToFhirAppointments(IAppointment[] appointments)
         {
-            var bundle = FhirUtils3.EmptyBundle("Inps");
+            var bundle = FhirUtils3.EmptyBundle(InpsConverter.ProfileName);
             if (appointments == null || appointments.Length == 0)
             {
                 return FhirUtils3.ToJson(bundle);
@@ -179,7 +179,7 @@ namespace TaldaLix.Fhir3
         {
             var fhirPatient = new Patient
             {
-                Meta = FhirUtils3.MetaProfile("https://fhir.nhs.uk/STU3/StructureDefinition/CareConnect-GPC-Patient-1"),
+                Meta = FhirUtils3.MetaProfile(Utils.CareConnectGpcPatient),
                 Id = patient.NhsNumber,
                 Identifier = Fhir3Identifiers(patient),
                 Name = FhirUtils3.CreateHumanNameList(patient.Title, patient.Forenames, patient.Surname),
@@ -210,7 +210,7 @@ namespace TaldaLix.Fhir3
             // STU3.Core does not directly support patient-contractStatus extension, so add this CareConnect coding:
             // https://github.com/FirelyTeam/fhir-net-api/blob/v0.94-alpha/src/Hl7.Fhir.Core/Model/STU3/CareConnect-RegularPatientContractDetail-2.cs
             var fhirStatus = FhirUtils3.CreateCodeableConcept(
-                "http://www.inps.co.uk/MIG/ResponsePatient/RegistrationStatus", status, status);
+                InpsConverter.PatientRegistrationScheme, status, status);
             FhirUtils3.AddCareConnectRegistrationExtension(extendable, patient.RegistrationDate.ToFhirDateString(),
                 CareConnectRegistrationType(status), fhirStatus, null);
         }
@@ -242,7 +242,7 @@ namespace TaldaLix.Fhir3
         private static List<Identifier> Fhir3Identifiers(IPatient patient)
         {
             return FhirUtils3.CreatePatientIdentifiers(patient.NhsNumber, patient.Id,
-                "http://www.inps.co.uk/MIG/ResponsePatient/Identity");
+                InpsConverter.PatientIdScheme);
         }
 
         /// <summary>
@@ -301,7 +301,7 @@ namespace TaldaLix.Fhir3
                 {
                     Type = new List<CodeableConcept>
                     {
-                        FhirUtils3.CreateCodeableConcept("http://hl7.org/fhir/v3/ParticipationType", "ATND", "attender")
+                        FhirUtils3.CreateCodeableConcept(Utils.ParticipationTypeScheme, "ATND", "attender")
                     },
                     Actor = FhirUtils3.ResourceReference(Common.FhirResourceReference.Patient, patient.NhsNumber, patient.FullName)
                 }

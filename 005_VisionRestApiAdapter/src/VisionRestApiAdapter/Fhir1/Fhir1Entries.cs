@@ -411,7 +411,7 @@ namespace VisionRestApiAdapter.Fhir1
         {
             var result = ToObservationInterpretation(qualifier);
             return result == null ? null : FhirUtils.CreateCodeableConcept(
-                "http://hl7.org/fhir/v2/0078",
+                Utils.ObservationInterpretationCodeSystem,
                 result.Value.Key,
                 result.Value.Value,
                 UriKind.Absolute);

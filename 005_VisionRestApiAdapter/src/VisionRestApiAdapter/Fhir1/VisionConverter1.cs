@@ -211,7 +211,7 @@ namespace VisionRestApiAdapter.Fhir1
         private static List<Identifier> ToFhirIdentifiers(string nhs, string chi)
         {
             var identifiers = new List<Identifier>();
-            var nhsIdentifier = global::Fhir1.FhirUtils.CreateIdentifier("https://fhir.nhs.uk/Id/nhs-number", nhs, "NHS");
+            var nhsIdentifier = global::Fhir1.FhirUtils.CreateIdentifier(Utils.PatientIdentifierScheme, nhs, "NHS");
             if (nhsIdentifier != null)
             {
                 identifiers.Add(nhsIdentifier);

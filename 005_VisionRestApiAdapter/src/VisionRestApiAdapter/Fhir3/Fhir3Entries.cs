@@ -147,7 +147,7 @@ namespace VisionRestApiAdapter.Fhir3
         {
             var observation = new Observation
             {
-                Meta = MetaProfile("https://fhir.nhs.uk/STU3/StructureDefinition/CareConnect-GPC-Observation-1"),
+                Meta = MetaProfile(Utils.CareConnectGpcObservation),
                 Id = entry.id,
                 Status = ObservationStatus.Final,
                 Code = ClinicalCodeableConcept(entry.code),  // 1..1
@@ -171,7 +171,7 @@ namespace VisionRestApiAdapter.Fhir3
         {
             var condition = new Condition
             {
-                Meta = MetaProfile("https://fhir.nhs.uk/STU3/StructureDefinition/CareConnect-GPC-Condition-1"),
+                Meta = MetaProfile(Utils.CareConnectGpcCondition),
                 Id = entry.id,
                 ClinicalStatus = ConditionStatus(entry.IsActive),  // R: Little point in supporting other options as Vision is not storing it currently
                 Code = ClinicalCodeableConcept(entry.code),
@@ -237,7 +237,7 @@ namespace VisionRestApiAdapter.Fhir3
         {
             var immunization = new Immunization
             {
-                Meta = MetaProfile("https://fhir.nhs.uk/STU3/StructureDefinition/CareConnect-GPC-Immunization-1"),
+                Meta = MetaProfile(Utils.CareConnectGpcImmunization),
                 Id = immunisation.id,
                 Status = Immunization.ImmunizationStatusCodes.Completed,  // R, vision doesn't record so assuming completed
                 NotGiven = false,  // R, sold to imms if its been recorded as such
@@ -336,7 +336,7 @@ namespace VisionRestApiAdapter.Fhir3
 
             var therapyEntry = new MedicationRequest
             {
-                Meta = MetaProfile("https://fhir.nhs.uk/STU3/StructureDefinition/CareConnect-GPC-MedicationRequest-1"),
+                Meta = MetaProfile(Utils.CareConnectGpcMedicationRequest),
                 Id = therapy.id,
                 AuthoredOn = therapy.eventdate,
                 Subject = _patientReference,
@@ -482,7 +482,7 @@ namespace VisionRestApiAdapter.Fhir3
         {
             var mapped = ToObservationInterpretation(qualifier);
             if (mapped == null) return null;
-            return FhirUtils3.CreateCodeableConcept("http://hl7.org/fhir/STU3/valueset-observation-interpretation.html",
+            return FhirUtils3.CreateCodeableConcept(Utils.ObservationInterpretationCodeSystem3,
                 mapped.Value.Key, mapped.Value.Value);
         }
 

@@ -60,7 +60,7 @@ namespace VisionRestApiAdapter.Fhir3
 
         private static Bundle ToFhirBundle(IEnumerable<PatientSearchResult> patients, Organization organisation)
         {
-            var bundle = FhirUtils3.EmptyBundle("Vision");
+            var bundle = FhirUtils3.EmptyBundle(VisionConverter.ProfileName);
 
             foreach (var patient in patients.Where(patient => patient != null))
             {
@@ -80,7 +80,7 @@ namespace VisionRestApiAdapter.Fhir3
 
         private static Bundle ToFhirBundle(PatientDemographics patient, Organization thisOrganisation)
         {
-            var bundle = FhirUtils3.EmptyBundle("Vision");
+            var bundle = FhirUtils3.EmptyBundle(VisionConverter.ProfileName);
             bundle.AddResourceEntry(ToFhir(patient, thisOrganisation), null);
 
             if (thisOrganisation != null)
@@ -95,7 +95,7 @@ namespace VisionRestApiAdapter.Fhir3
         {
             var fhir = new Patient
             {
-                Meta = FhirUtils3.MetaProfile("https://fhir.nhs.uk/STU3/StructureDefinition/CareConnect-GPC-Patient-1"),
+                Meta = FhirUtils3.MetaProfile(Utils.CareConnectGpcPatient),
                 Id = patient.LocalId(thisOrganisation.Id),
                 Identifier = ToFhirIdentifiers(patient.identifiers),
                 Name = ToFhirName(patient),
@@ -111,7 +111,7 @@ namespace VisionRestApiAdapter.Fhir3
         {
             var fhir = new Patient
             {
-                Meta = FhirUtils3.MetaProfile("https://fhir.nhs.uk/STU3/StructureDefinition/CareConnect-GPC-Patient-1"),
+                Meta = FhirUtils3.MetaProfile(Utils.CareConnectGpcPatient),
                 Id = patient.entity_id.ToString(),
                 Identifier = ToFhirIdentifiers(patient.nhs_no, patient.chi_no),
                 Name = ToFhirName(patient),
@@ -161,13 +161,13 @@ namespace VisionRestApiAdapter.Fhir3
         private static List<Identifier> ToFhirIdentifiers(string nhs, string chi)
         {
             var fhir = new List<Identifier>();
-            var nhsNumber = FhirUtils3.CreateIdentifier("https://fhir.nhs.uk/Id/nhs-number", nhs, "NHS");
+            var nhsNumber = FhirUtils3.CreateIdentifier(Utils.PatientIdentifierScheme, nhs, "NHS");
             if (nhsNumber != null)
             {
-                nhsNumber.TryAddExtensionAsCodeableConcept("https://fhir.nhs.uk/STU3/StructureDefinition/Extension-CareConnect-GPC-NHSNumberVerificationStatus-1", "https://fhir.nhs.uk/STU3/CodeSystem/CareConnect-NHSNumberVerificationStatus-1", "01", "Number present and verified");
+                nhsNumber.TryAddExtensionAsCodeableConcept(Utils.CareConnectGpcNhsNumberVerificationExtension, Utils.CareConnectGpcNhsNumberVerificationScheme, "01", "Number present and verified");
                 fhir.Add(nhsNumber);
             }
-            var chiNumber = FhirUtils3.CreateIdentifier("https://www.datadictionary.nhs.uk/data_dictionary/attributes/c/com/community_health_index_number_de.asp", chi, "CHI");
+            var chiNumber = FhirUtils3.CreateIdentifier(Utils.OldChiIdentifierScheme, chi, "CHI");
             if (chiNumber != null)
             {
                 fhir.Add(chiNumber);
