@@ -311,16 +311,16 @@ namespace ClinicalSystemWrapper
 			}
 
 			
-			var firstName = GetParameterValue(request.Parameters, "family", "name.family");
-			var lastName = GetParameterValue(request.Parameters, "given", "name.given");
-			if (!string.IsNullOrEmpty(firstName) || !string.IsNullOrEmpty(lastName))
+			var surname = GetParameterValue(request.Parameters, "family", "name.family");
+			var forenames = GetParameterValue(request.Parameters, "given", "name.given");
+			if (!string.IsNullOrEmpty(surname) || !string.IsNullOrEmpty(forenames))
 			{
 				if (!_v2Interface)
 				{
-					return _clinicalSystemAdapter.FindPatientByName(firstName, lastName);
+					return _clinicalSystemAdapter.FindPatientByName(surname, forenames);
 				}
 
-				return _clinicalSystemAdapter2.FindPatientByName(firstName, lastName, request.Headers);
+				return _clinicalSystemAdapter2.FindPatientByName(surname, forenames, request.Headers);
 			}
 
 			var identifier = GetParameterValue(request.Parameters, "identifier");
