@@ -9,9 +9,7 @@ namespace Common
 
         public static CacheItem Create(string item, TimeSpan expiry)
         {
-            var cacheItem = new CacheItem { _item = item, _expiry = FhirSystemTime.Now().Add(expiry) };
-
-            return cacheItem;
+            return new CacheItem { _item = item, _expiry = FhirSystemTime.Now().Add(expiry) };
         }
 
         public string Value => _expiry < FhirSystemTime.Now() ? null : _item;

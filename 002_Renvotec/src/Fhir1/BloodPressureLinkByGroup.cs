@@ -66,7 +66,7 @@ namespace Fhir1
 
         private static string GetGroupId(ResourceEntry resourceEntry)
         {
-            var fhirString = FhirUtils.GetExtension((IExtendable)resourceEntry.Resource, "http://fhir.mireto.com/observationGroup") as Hl7.Fhir.Model.FhirString;
+            var fhirString = FhirUtils.GetExtension(resourceEntry.Resource, "http://fhir.mireto.com/observationGroup") as Hl7.Fhir.Model.FhirString;
             return fhirString?.Value;
         }
 

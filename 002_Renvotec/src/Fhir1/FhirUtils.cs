@@ -126,14 +126,14 @@ namespace Fhir1
 
         public static Binary MatchingBinary(DocumentReference document, List<ResourceEntry> entries)
         {
-            var medicationEntry = entries.FirstOrDefault(r => MatchingBinary(r, document));
-            return medicationEntry == null ? null : medicationEntry.Resource as Binary;
+            var binaryEntry = entries.FirstOrDefault(r => MatchingBinary(r, document));
+            return binaryEntry == null ? null : binaryEntry.Resource as Binary;
         }
 
         private static bool MatchingBinary(ResourceEntry resourceEntry, DocumentReference documentToMatch)
         {
-            var medication = GetResource(resourceEntry) as Binary;
-            if (medication == null)
+            var binary = GetResource(resourceEntry) as Binary;
+            if (binary == null)
             {
                 return false;
             }
@@ -150,7 +150,7 @@ namespace Fhir1
             }
 
             var parts = reference.Split('/');
-            return parts.Length > 1 && parts[1] == medication.Id;
+            return parts.Length > 1 && parts[1] == binary.Id;
         }
 
         public static List<Contact> CreateTelecomList(IUser user)
@@ -481,7 +481,7 @@ namespace Fhir1
 
         public static string GetSnomedDescriptionId(this Coding coding)
         {
-            var extension = GetExtension((IExtendable)coding, CodeScheme.SnomedDescriptionIdExtension);
+            var extension = GetExtension(coding, CodeScheme.SnomedDescriptionIdExtension);
             return (extension?.GetIdExtension("descriptionId")) ?? coding.GetIdExtension(CodeScheme.SnomedDescriptionIdExtensionUrls);
         }
 
@@ -896,7 +896,7 @@ namespace Fhir1
                 return null;
             }
 
-            var orgLocation = new OrgLocation
+            return new OrgLocation
                               {
                                   Id = location.Id,
                                   Code = location.Identifier?.Value,
@@ -910,8 +910,6 @@ namespace Fhir1
                                   County = location.Address?.State,
                                   Postcode = location.Address?.Zip
                               };
-
-            return orgLocation;
         }
 
         private static string GetContact(this IEnumerable<Contact> contacts, Contact.ContactSystem system, Contact.ContactUse use)

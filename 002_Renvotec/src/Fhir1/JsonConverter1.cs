@@ -25,8 +25,7 @@ namespace Fhir1
                 Format = new[] { "json" }
             };
 
-            var json = FhirSerializer.SerializeResourceToJson(conformance);
-            return json;
+            return FhirSerializer.SerializeResourceToJson(conformance);
         }
 
         public string FromSession(IClinicalSystemSession session)
@@ -38,8 +37,7 @@ namespace Fhir1
                 Code = new CodeableConcept("https://vendor.example/fhir/other-resource-type", "ACTIVESESSION"),
                 Extension = ActiveSessionResourceList(session)
             };
-            var json = FhirSerializer.SerializeResourceToJson(resource);
-            return json;
+            return FhirSerializer.SerializeResourceToJson(resource);
         }
 
         static List<Extension> ActiveSessionResourceList(IClinicalSystemSession session)
@@ -76,7 +74,7 @@ namespace Fhir1
 
         public object ToOrganization(IOrganisation organisation)
         {
-            var organization = new Organization()
+            return new Organization()
             {
                 Id = organisation.Identifier,
                 Identifier = FhirUtils.CreateIdentifierList(
@@ -86,7 +84,6 @@ namespace Fhir1
                 Address = new List<Address>{FhirUtils.CreateAddress(organisation)},
                 Telecom = FhirUtils.CreateTelecomList(organisation),
             };
-            return organization;
         }
 
         public string FromUser(IUser user)

@@ -899,7 +899,7 @@ public class CareRecordItem
     {
         get
         {
-            var item = (CareRecordCodedEntry)codedEntry
+            return (CareRecordCodedEntry)codedEntry
                 ?? (CareRecordCodedEntry)repeat
                 ?? (CareRecordCodedEntry)therapy
                 ?? (CareRecordCodedEntry)medicationReview
@@ -910,7 +910,6 @@ public class CareRecordItem
                 ?? (CareRecordCodedEntry)referral
                 ?? (CareRecordCodedEntry)request
                 ?? (CareRecordCodedEntry)recall;
-            return item;
         }
     }
 }

@@ -278,7 +278,7 @@ namespace TaldaLix.Fhir3
         private static Appointment AppointmentToFhir(IAppointment appointment)
         {
             var identifier = appointment.Id.Replace(":", string.Empty);
-            var appt = new Appointment
+            return new Appointment
             {
                 Id = identifier,
                 Identifier = FhirUtils3.CreateIdentifierList("https://dev.inpses.co.uk/vmas/MIG/Appointment/id", identifier, appointment.Id),
@@ -290,7 +290,6 @@ namespace TaldaLix.Fhir3
                 Comment = appointment.Text,
                 Participant = CreateParticipantList(appointment.Patient)
             };
-            return appt;
         }
 
         private static List<Appointment.ParticipantComponent> CreateParticipantList(IPatient patient)
@@ -320,12 +319,11 @@ namespace TaldaLix.Fhir3
             {
                 return null;
             }
-            var period = new Period
+            return new Period
             {
                 Start = start.FhirDateOrDateTimeString(),
                 End = end.FhirDateOrDateTimeString()
             };
-            return period;
         }
 
         /// <summary>

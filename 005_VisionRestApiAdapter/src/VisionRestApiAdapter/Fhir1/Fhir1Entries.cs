@@ -105,7 +105,7 @@ namespace VisionRestApiAdapter.Fhir1
 
         private Resource EntryResource(CareRecordConsultation consultation)
         {
-            var encounter = new Encounter()
+            return new Encounter()
             {
                 Id = consultation.id,
                 Type = VisionCodeableConceptList(consultation.category),
@@ -116,7 +116,6 @@ namespace VisionRestApiAdapter.Fhir1
                 Participant = EncounterParticipant(consultation.ClinicianAsString),
                 Reason = CreateCodeableConcept(consultation.descript),
             };
-            return encounter;
         }
 
         private Resource ConditionResource(CareRecordCodedEntry entry)
@@ -290,7 +289,7 @@ namespace VisionRestApiAdapter.Fhir1
 
         private MedicationPrescription PrescriptionResource(CareRecordBaseTherapy therapy, Medication medicationResource)
         {
-            var medicationPrescription = new MedicationPrescription()
+            return new MedicationPrescription()
             {
                 Id = therapy.id,
                 DateWritten = therapy.eventdate,
@@ -299,17 +298,15 @@ namespace VisionRestApiAdapter.Fhir1
                 DosageInstruction = DosageInstruction(therapy.dosage),
                 Encounter = CreateNameValueResourceReference(FhirResourceReference.Encounter, therapy.ConsultIdAsString),
             };
-            return medicationPrescription;
         }
 
         private static Medication MedicationResource(CareRecordBaseTherapy therapy)
         {
-            var medication = new Medication()
+            return new Medication()
             {
                 Id = $"med.{therapy.id}",
                 Code = VisionCodeableConcept(therapy.drug_code)
             };
-            return medication;
         }
 
         private static CodeableConcept VisionCodeableConcept(VisionCoding visionCoding)

@@ -108,7 +108,7 @@ namespace VisionRestApiAdapter.Fhir3
 
         private Encounter EntryResource(CareRecordConsultation consultation)
         {
-            var encounter = new Encounter
+            return new Encounter
             {
                 Id = consultation.id,
                 Type = VisionCodeableConceptList(consultation.category),
@@ -118,8 +118,6 @@ namespace VisionRestApiAdapter.Fhir3
                 Participant = ParticipantList(consultation.ClinicianAsString),
                 Reason = FhirUtils3.CreateCodeableConceptList(consultation.descript, true)
             };
-
-            return encounter;
         }
 
         private DomainResource EntryResource(CareRecordCodedEntryWithValue entry)
@@ -169,7 +167,7 @@ namespace VisionRestApiAdapter.Fhir3
 
         private DomainResource ConditionResource(CareRecordCodedEntry entry)
         {
-            var condition = new Condition
+            return new Condition
             {
                 Meta = MetaProfile(Utils.CareConnectGpcCondition),
                 Id = entry.id,
@@ -181,8 +179,6 @@ namespace VisionRestApiAdapter.Fhir3
                 Asserter = ClinicianAsResourceReference(entry.ClinicianAsString),  // FHIR: Reference(Patient | Practitioner | RelatedPerson)
                 Note = entry.notes.AsAnnotationList(TextAnnotation)  // FHIR: "Free text"
             };
-
-            return condition;
         }
 
         private DomainResource NonDrugAllergy(CareRecordAllergy allergy)
@@ -235,7 +231,7 @@ namespace VisionRestApiAdapter.Fhir3
 
         private DomainResource EntryResource(CareRecordImmunisation immunisation)
         {
-            var immunization = new Immunization
+            return new Immunization
             {
                 Meta = MetaProfile(Utils.CareConnectGpcImmunization),
                 Id = immunisation.id,
@@ -254,8 +250,6 @@ namespace VisionRestApiAdapter.Fhir3
                 // ed: Administered but didn't complete due to adverse reaction or other reason
                 Explanation = ReasonAsExplanation(immunisation.reason?.FirstDisplayValue ?? immunisation.reasonText)
             };
-
-            return immunization;
         }
 
         private DomainResource EntryResource(CareRecordMedicationReview medicationReview)
@@ -454,13 +448,12 @@ namespace VisionRestApiAdapter.Fhir3
         {
             if (value == null) return null;
 
-            var quantity = new Quantity
+            return new Quantity
             {
                 Value = value,
                 Unit = string.IsNullOrEmpty(units) ? null : units,
                 Comparator = qualifier.ToQuantityComparator()
             };
-            return quantity;
         }
 
         private static List<Observation.ReferenceRangeComponent> CreateRange(decimal? start, decimal? end)

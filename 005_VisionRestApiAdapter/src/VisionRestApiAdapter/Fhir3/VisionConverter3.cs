@@ -93,7 +93,7 @@ namespace VisionRestApiAdapter.Fhir3
 
         private static Patient ToFhir(PatientSearchResult patient, Organization thisOrganisation)
         {
-            var fhir = new Patient
+            return new Patient
             {
                 Meta = FhirUtils3.MetaProfile(Utils.CareConnectGpcPatient),
                 Id = patient.LocalId(thisOrganisation.Id),
@@ -104,12 +104,11 @@ namespace VisionRestApiAdapter.Fhir3
                 Address = ToFhirAddress(patient.postcode),
                 ManagingOrganization = FhirUtils3.OrganisationReference(thisOrganisation)
             };
-            return fhir;
         }
 
         private static Patient ToFhir(PatientDemographics patient, Organization thisOrganisation)
         {
-            var fhir = new Patient
+            return new Patient
             {
                 Meta = FhirUtils3.MetaProfile(Utils.CareConnectGpcPatient),
                 Id = patient.entity_id.ToString(),
@@ -121,7 +120,6 @@ namespace VisionRestApiAdapter.Fhir3
                 GeneralPractitioner = ToFhirCareProvider(patient.Gp()),
                 ManagingOrganization = FhirUtils3.OrganisationReference(thisOrganisation)
             };
-            return fhir;
         }
 
         private static List<Identifier> ToFhirIdentifiers(VisionIdentifier[] identifiers)
