@@ -93,7 +93,7 @@ namespace Common
         return;
       }
 
-      AddText(string.IsNullOrEmpty(description) ? $"{valueString} {units}" : $"{description}, {valueString} {units}");
+      AddText(string.IsNullOrEmpty(description) ? $"{valueString} {units}" : valueString == null ? description : $"{description}, {valueString} {units}");
     }
 
     public string AsCommaString()

@@ -571,7 +571,7 @@ namespace Fhir1
         {
             return codeableConcept?.Coding == null
                        ? null
-                       : codeableConcept.Coding.Find(c => c.System.OriginalString == CodeScheme.PreferredFhirScheme(scheme)) ?? codeableConcept.Coding.Find(c => c.System.OriginalString == scheme);
+                       : codeableConcept.Coding.Find(c => c.System?.OriginalString == CodeScheme.PreferredFhirScheme(scheme)) ?? codeableConcept.Coding.Find(c => c.System?.OriginalString == scheme);
         }
 
         private static bool IsValidCode(Coding coding)
@@ -636,7 +636,7 @@ namespace Fhir1
             var resources = resourceEntries.Select(GetResource).ToList();
             CheckConsultationList(resources, allowedTypes);
 
-            var encounter = resources.First(resource => resource.GetType() == typeof(Encounter)) as Encounter;
+            var encounter = resources.FirstOrDefault(resource => resource.GetType() == typeof(Encounter)) as Encounter;
             if (encounter == null)
             {
                 throw new ArgumentException("Encounter resource not found");

@@ -111,7 +111,8 @@ namespace BackEnd.Tests.Renvotec
         [Fact]
         public void AsTextGivesOneCommentNoteConditionHoldingTheSummary()
         {
-            var bundle = Json(Clinical).ApplyOperation("$ASTEXT");
+            var pulse = new Observation { Id = "o2", Subject = Patient, Name = FhirUtils.CreateCodeableConcept("Pulse rate"), Value = new Quantity { Value = 0, Units = "bpm" } };
+            var bundle = Json(Clinical.Append(pulse).ToArray()).ApplyOperation("$ASTEXT");
             var condition = (Condition)((ResourceEntry)bundle.Entries.Single()).Resource;
             Assert.Equal("Comment note", condition.Code.Text);
             Assert.Equal("Patient/9", condition.Subject.Reference);
@@ -119,6 +120,7 @@ namespace BackEnd.Tests.Renvotec
             Assert.Contains("Conditions/Problems: ", condition.Notes);
             Assert.Contains("Asthma, wheezy. ", condition.Notes);
             Assert.Contains("Weight, 70 kg. ", condition.Notes);
+            Assert.Contains(", Pulse rate. ", condition.Notes);
             Assert.Contains("01/10/2023, Influenza vaccine. ", condition.Notes);
         }
 
