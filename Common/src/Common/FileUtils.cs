@@ -125,7 +125,7 @@ namespace Common
         {
             try
             {
-                if (string.IsNullOrEmpty(text) || string.IsNullOrEmpty(filename)) return true;
+                if (text == null || string.IsNullOrEmpty(filename)) return true;
                 File.WriteAllText(GetUserFilePath(filename, subFolder), text);
                 return true;
             }

@@ -422,9 +422,11 @@ namespace Common
     public static string EncodeWithPatientId(this string id, string patientId)
     {
       Guid guid;
-      var idBytes = Guid.TryParse(id, out guid) ? guid.ToByteArray() : Encoding.UTF8.GetBytes(id);
-      var pathSegmentId = Convert.ToBase64String(idBytes).Replace('+', '-').Replace('/', '_').TrimEnd('=');
-      return $"{patientId}-{pathSegmentId}";
+      var isGuid = Guid.TryParse(id, out guid);
+      var idBytes = isGuid ? guid.ToByteArray() : Encoding.UTF8.GetBytes(id);
+      var pathSegmentId = Convert.ToBase64String(idBytes).Replace('+', '-').Replace('/', '_');
+      // a text id as long as a GUID keeps its padding, so that it decodes as text
+      return $"{patientId}-{(isGuid || idBytes.Length != 16 ? pathSegmentId.TrimEnd('=') : pathSegmentId)}";
     }
 
     public static string[] DecodePatientAndId(this string encodedStr)
@@ -441,6 +443,7 @@ namespace Common
       }
 
       var base64 = result[1].Replace('-', '+').Replace('_', '/');
+      var padded = base64.EndsWith("=");
       if (base64.Length % 4 != 0)
       {
         base64 += new string('=', 4 - (base64.Length % 4));
@@ -451,7 +454,7 @@ namespace Common
       try
       {
         var guid = new Guid(bytes);
-        result[1] = guid.ToString("B").ToUpper();
+        result[1] = padded ? Encoding.UTF8.GetString(bytes) : guid.ToString("B").ToUpper();
       }
       catch (Exception)
       {

@@ -135,6 +135,7 @@ namespace BackEnd.Tests.Common
             var guid = Guid.NewGuid();
             Assert.Equal(new[] { "123", guid.ToString("B").ToUpper() }, guid.ToString().EncodeWithPatientId("123").DecodePatientAndId());
             Assert.Equal(new[] { "123", "note-1" }, "note-1".EncodeWithPatientId("123").DecodePatientAndId());
+            Assert.Equal(new[] { "123", "sixteen-byte-id1" }, "sixteen-byte-id1".EncodeWithPatientId("123").DecodePatientAndId());
             Assert.Equal(new[] { string.Empty, "plain" }, "plain".DecodePatientAndId());
         }
 
