@@ -225,7 +225,8 @@ namespace BackEnd.Tests.Inps
         public void AllergyCertaintyAndTypeKeepTheirMeaning()
         {
             var system = Connect();
-            Assert.Equal("suspected", (string)RecordById(system)["N2"]["status"]);
+            var reported = RecordById(system)["N2"];
+            Assert.Equal(new[] { "suspected", "low" }, new[] { (string)reported["status"], (string)reported["criticality"] });
             var dstu1 = Added(system, $"Patient/{Mary}", @"{""resourceType"":""Bundle"",""entry"":[{""id"":""e"",""content"":{""resourceType"":""Encounter"",""id"":""e"",""subject"":{""reference"":""Patient/9434765870""},""period"":{""start"":""2026-12-03""}}},
  {""id"":""a"",""content"":{""resourceType"":""AllergyIntolerance"",""id"":""a"",""recordedDate"":""2026-12-03"",""sensitivityType"":""allergy"",""extension"":[{""url"":""http://fhir.mireto.com/drugList"",""valueCodeableConcept"":{""coding"":[{""system"":""SNOMED"",""code"":""39732311000001104"",""display"":""Penicillin""}]}}]}}]}").Single(r => (string)r["resourceType"] == "AllergyIntolerance");
             Assert.Equal(new[] { "confirmed", "allergy" }, new[] { (string)dstu1["status"], (string)dstu1["sensitivityType"] });
@@ -275,6 +276,8 @@ namespace BackEnd.Tests.Inps
             Assert.Equal(new[] { "APT1001", "APT1002", "APT1003" }, appointments.Select(a => (string)a["id"]));
             Assert.Equal("Patient/9434765870", (string)appointments[1]["participant"][0]["actor"]["reference"]);
             Assert.Equal(string.Empty, Connect().Get("Schedule?date=2026-12-12", NoHeaders));
+            // the longer first appointment of the 11th ends after the last one
+            Assert.StartsWith("2026-12-11T10:30:00", (string)Resources(system.Get("Schedule?date=2026-12-11", NoHeaders)).Single()["planningHorizon"]["end"]);
         }
 
         [Theory]

@@ -581,7 +581,7 @@ namespace TaldaLix.Fhir1
             switch (allergy.Severity)
             {
                 case AllergySeverity.Low:
-                    return AllergyIntolerance.Criticality.Medium;
+                    return AllergyIntolerance.Criticality.Low;
                 case AllergySeverity.High:
                 case AllergySeverity.VeryHigh:
                     return AllergyIntolerance.Criticality.High;

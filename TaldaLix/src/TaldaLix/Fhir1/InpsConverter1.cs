@@ -571,7 +571,7 @@ namespace TaldaLix.Fhir1
         {
             var orderedAppointments = appointments.OrderBy(a => a.AppointmentTime.Value);
             FlexibleDate startTime = orderedAppointments.First().AppointmentTime;
-            FlexibleDate endTime = orderedAppointments.Last().EndTime();
+            FlexibleDate endTime = orderedAppointments.MaxBy(a => a.EndTime().Value).EndTime();
             AdditionalFhirResources.Schedule schedule = new AdditionalFhirResources.Schedule() {
                 Id = string.Format("{0}|{1}", date, user),
                 Actor = FhirUtils.SimpleResourceReference(user),

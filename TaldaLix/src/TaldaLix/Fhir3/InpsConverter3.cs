@@ -132,7 +132,7 @@ namespace TaldaLix.Fhir3
 
             var ordered = appointments.OrderBy(a => a.AppointmentTime.Value);
             FlexibleDate start = ordered.First().AppointmentTime;
-            FlexibleDate end = ordered.Last().EndTime();
+            FlexibleDate end = ordered.MaxBy(a => a.EndTime().Value).EndTime();
             var sessionId = $"{date}|{user}";
 
             var schedule = new Schedule
