@@ -221,7 +221,7 @@ namespace VisionRestApiAdapter
 
         public static VisionCode CreateSnomedUk(string code, string display, string descId = null)
         {
-            return Create(SnomedUk, code, display);
+            return Create(SnomedUk, code, display, descId);
         }
 
         public static VisionCode Create(string system, string code, string display, string descId = null)

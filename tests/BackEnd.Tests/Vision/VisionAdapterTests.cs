@@ -148,6 +148,7 @@ namespace BackEnd.Tests.Vision
         {
             var record = Record(Connect(), "1001").ToDictionary(r => (string)r["id"]);
             Assert.Equal("Wheeze on exertion", (string)record["201"]["notes"]);
+            Assert.Equal("Hospital letter filed", (string)record["215"]["comments"]);
             Assert.Equal(5.2m, (decimal)record["202"]["valueQuantity"]["value"]);
             Assert.Equal("H", (string)record["202"]["interpretation"]["coding"][0]["code"]);
             Assert.Equal(new[] { "Observation/203.1", "Observation/203.2" }, record["bp-203.1"]["related"].Select(r => (string)r["target"]["reference"]));
@@ -167,6 +168,7 @@ namespace BackEnd.Tests.Vision
             var record = Record(Connect(Stu3), "1001").ToDictionary(r => (string)r["id"]);
             Assert.Equal(new[] { 128m, 82m }, record["203"]["component"].Select(c => (decimal)c["valueQuantity"]["value"]));
             Assert.Equal("Rash", (string)record["204"]["reaction"][0]["manifestation"][0]["text"]);
+            Assert.Equal("Hospital letter filed", (string)record["215"]["comment"]);
             Assert.Equal("medication", (string)record["204"]["category"][0]);
             Assert.Equal("plan", (string)record["211"]["intent"]);
             Assert.Equal("instance-order", (string)record["212"]["intent"]);
@@ -187,7 +189,7 @@ namespace BackEnd.Tests.Vision
 
         private const string Dstu1Consultation = @"{""resourceType"":""Bundle"",""title"":""Consultation"",""entry"":[
  {""id"":""e1"",""content"":{""resourceType"":""Encounter"",""id"":""e1"",""status"":""in-progress"",""class"":""outpatient"",""subject"":{""reference"":""Patient/1002""},""period"":{""start"":""2026-12-01""}}},
- {""id"":""c1"",""content"":{""resourceType"":""Condition"",""id"":""c1"",""dateAsserted"":""2026-12-01"",""code"":{""coding"":[{""system"":""http://snomed.info/sct"",""code"":""38341003"",""display"":""Hypertension""}]},""notes"":""New diagnosis""}},
+ {""id"":""c1"",""content"":{""resourceType"":""Condition"",""id"":""c1"",""dateAsserted"":""2026-12-01"",""code"":{""coding"":[{""code"":""HT1"",""display"":""Hypertension""},{""system"":""http://snomed.info/sct"",""code"":""38341003"",""display"":""Hypertension""}]},""notes"":""New diagnosis""}},
  {""id"":""o1"",""content"":{""resourceType"":""Observation"",""id"":""o1"",""status"":""final"",""reliability"":""ok"",""issued"":""2026-12-01T10:00:00Z"",""name"":{""coding"":[{""system"":""http://snomed.info/sct"",""code"":""27113001"",""display"":""Body weight""}]},""valueQuantity"":{""value"":70,""units"":""kg""}}},
  {""id"":""s1"",""content"":{""resourceType"":""Observation"",""id"":""s1"",""issued"":""2026-12-01T10:00:00Z"",""name"":{""coding"":[{""system"":""READ2"",""code"":""2469.""}]},""valueQuantity"":{""value"":150}}},
  {""id"":""d1"",""content"":{""resourceType"":""Observation"",""id"":""d1"",""issued"":""2026-12-01T10:00:00Z"",""name"":{""coding"":[{""system"":""READ2"",""code"":""246A.""}]},""valueQuantity"":{""value"":95}}},

@@ -176,7 +176,7 @@ namespace VisionRestApiAdapter.Fhir1
         {
             var observation = ObservationResource(freeText);
             if (observation.Name == null) observation.Name = CreateCodeableConcept("Free text observation");
-            observation.Comments = string.Join(", ", freeText.texttype?.FirstDisplayValue, freeText.subject, observation.Comments);
+            observation.Comments = Utils.CommaStrings(freeText.texttype?.FirstDisplayValue, freeText.subject, observation.Comments);
             return observation;
         }
 

@@ -224,7 +224,7 @@ namespace VisionRestApiAdapter.Fhir3
             var observation = ObservationResource(freeText);
             // Needs to have a Code but this may not be present on a free text observation
             observation.Code = observation.Code ?? "Free text observation".CreateCodeableConcept(false);
-            observation.Comment = string.Join(", ", freeText.texttype?.FirstDisplayValue, freeText.subject,
+            observation.Comment = Utils.CommaStrings(freeText.texttype?.FirstDisplayValue, freeText.subject,
                 observation.Comment);
             return observation;
         }
