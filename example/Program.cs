@@ -32,7 +32,20 @@ namespace Example
             listener.Prefixes.Add($"http://127.0.0.1:{args[0]}/");
             listener.Start();
             Console.WriteLine($"Listening on http://127.0.0.1:{args[0]}/");
-            while (true) Serve(plugin, listener.GetContext());
+            while (true)
+            {
+                var context = listener.GetContext();
+                try
+                {
+                    Serve(plugin, context);
+                }
+                catch (Exception e) when (e is HttpListenerException || e is IOException)
+                {
+                    // the client went away before its request was read or its answer written
+                    Console.WriteLine($"{context.Request.HttpMethod} {context.Request.RawUrl}: {e.Message}");
+                    context.Response.Abort();
+                }
+            }
         }
 
         private static void Serve(IPlugin plugin, HttpListenerContext context)
